@@ -1,0 +1,51 @@
+// Stand-in for the game (Ascent): powered components, solar generators and light emitters.
+using Ascent.Engine;
+using Ascent.Maps;
+using Godot;
+
+namespace Ascent.Entities;
+
+public partial class PoweredProps : IComponentProps
+{
+    /// <summary>Watts drawn.</summary>
+    public int Consumption;
+
+    public Component MakeComponent(Entity entity) => new PoweredComp(this, entity);
+}
+
+public partial class PoweredComp : Component
+{
+    public PoweredComp(IComponentProps props, Entity entity) : base(props, entity) { }
+
+    /// <summary>Set by the electric grid each time it balances.</summary>
+    public bool HasPower { get; set; }
+    public int Consumption => (Props as PoweredProps)?.Consumption ?? 0;
+}
+
+public partial class SolarPowerGenerator : StaticEntity
+{
+    /// <summary>The light on the panel, 0..1.</summary>
+    public float LightLevel
+    {
+        get => Map?.Lighting?.GetLightDataAt(PositionWorld.ToMapSpace()) ?? 0f;
+    }
+
+    /// <summary>Watts produced now.</summary>
+    public int GetOutput() => Dec is PowerGeneratorDec d ? Mathf.RoundToInt(d.Output * LightLevel) : 0;
+}
+
+public partial class LightEmitterProps : IComponentProps
+{
+    public Color Color = new(1f, 1f, 1f, 1f);
+    public float Radius = 4f;
+
+    public Component MakeComponent(Entity entity) => new LightEmitterComponent(this, entity);
+}
+
+public partial class LightEmitterComponent : Component
+{
+    public LightEmitterComponent(IComponentProps props, Entity entity) : base(props, entity) { }
+
+    /// <summary>Adds this emitter's light to the map's light (later work).</summary>
+    public void MergeWith(Lighting lighting) { }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the game (Ascent): map tiles and terrain.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Ascent.Entities;
+using Godot;
+
+namespace Ascent.Maps;
+
+public partial class TerrainDec : Dec.Dec
+{
+    public string Label;
+    public float Fertility;
+    /// <summary>A floor one can build on (stone, rockcrete).</summary>
+    public bool IsBuildable;
+}
+
+public partial class TileData
+{
+    private TerrainDec originalTerrain;
+
+    public TileData(Vector3I coordinates, TerrainDec terrain = null)
+    {
+        Coordinates = coordinates;
+        CurrentTerrain = originalTerrain = terrain;
+    }
+
+    public Vector3I Coordinates { get; }
+    /// <summary>The ground here; null for air.</summary>
+    public TerrainDec CurrentTerrain;
+    public readonly List<Entity> EntitiesOnTile = new();
+    public readonly List<Zone> Zones = new();
+
+    public bool IsOriginalTerrain => CurrentTerrain == originalTerrain;
+    public bool IsEmpty => CurrentTerrain == null && EntitiesOnTile.Count == 0;
+
+    public Entity GetEntityOnTile(Func<Entity, bool> predicate) => EntitiesOnTile.FirstOrDefault(predicate);
+}
