@@ -47,11 +47,13 @@ public partial class Entity
         Map = map;
         IsSpawned = true;
         map.Register(this);
+        Renderer?.Build();
     }
 
     public virtual void Despawn()
     {
         if (!IsSpawned) return;
+        Renderer?.Clear();
         Map?.Deregister(this);
         Map = null;
         IsSpawned = false;

@@ -55,6 +55,22 @@ public partial class StorageContainer : StaticEntity
 
     public IEnumerable<Item> GetContents() => contents.Where(i => !i.IsDestroyed && i.StorageContainer == this);
 
+    /// <summary>Puts an item in: it joins a stack of its kind where one has room, else lies here on its own.</summary>
+    public bool TryStore(Item item)
+    {
+        if (item == null || item.IsDestroyed) return false;
+        item.Despawn();
+        foreach (var stack in GetContents().Where(x => x.CanStackWith(item)).ToList())
+        {
+            stack.MergeQuantity(item);
+            if (item.IsDestroyed) return true;
+        }
+        item.StorageContainer = this;
+        item.PositionWorld = PositionWorld;
+        contents.Add(item);
+        return true;
+    }
+
     /// <summary>Takes <paramref name="count"/> of a stored item out; null when it is not stored here.</summary>
     public Item Collect(Item item, int count)
     {

@@ -26,6 +26,12 @@ public partial class EntityRenderer
 
     /// <summary>Called every frame.</summary>
     public virtual void OnUpdate() { }
+
+    /// <summary>The entity was spawned: its node joins the scene.</summary>
+    public virtual void Build() { }
+
+    /// <summary>The entity left the map: its node goes.</summary>
+    public virtual void Clear() { }
 }
 
 public partial class MeshRendererProps : IRendererProps
@@ -55,6 +61,14 @@ public partial class MeshRenderer : EntityRenderer
         };
         OnMove();
         return RenderNode;
+    }
+
+    public override void Build() => (Godot.Engine.GetMainLoop() as SceneTree)?.Root.AddChild(GetRenderNode());
+
+    public override void Clear()
+    {
+        if (GodotObject.IsInstanceValid(RenderNode)) RenderNode.QueueFree();
+        RenderNode = null;
     }
 
     public override void OnMove()

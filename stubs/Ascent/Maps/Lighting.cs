@@ -59,4 +59,13 @@ public partial class ElectricGrid
     }
 
     public void UnregisterConsumer(PoweredComp consumer) => consumers.Remove(consumer);
+
+    /// <summary>Whether the map's generators feed the grid (the player's power switch).</summary>
+    public bool Supply = true;
+
+    /// <summary>Each frame: a consumer on the grid has power while the grid is fed; one off it has none.</summary>
+    public void Balance(IEnumerable<PoweredComp> onMap)
+    {
+        foreach (var p in onMap) p.HasPower = Supply && consumers.Contains(p);
+    }
 }

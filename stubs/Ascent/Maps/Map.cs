@@ -24,6 +24,7 @@ public partial class Map
     public readonly ElectricGrid ElectricGrid = new();
     public readonly Lighting Lighting;
     public readonly RoomManager RoomManager = new();
+    public readonly List<Zone> Zones = new();
 
     public Map(Vector3I bounds)
     {
@@ -46,6 +47,8 @@ public partial class Map
 
     public TileData GetTileAt(Vector3 pos) => GetTileAt(pos.ToMapSpace());
 
+    public IEnumerable<TileData> AllTiles() => tiles.Cast<TileData>();
+
     /// <summary>A snapshot of the spawned entities of a type.</summary>
     public IEnumerable<T> GetSpawnedEntities<T>() where T : Entity => spawnedEntities.OfType<T>().ToList();
 
@@ -56,6 +59,7 @@ public partial class Map
     internal void Register(Entity e)
     {
         spawnedEntities.Add(e);
+        foreach (var p in e.Components.OfType<PoweredComp>()) ElectricGrid.RegisterConsumer(p);
         if (e is Agent) return;
         foreach (var t in e.GetOccupiedTiles()) GetTileAt(t)?.EntitiesOnTile.Add(e);
     }
@@ -63,6 +67,7 @@ public partial class Map
     internal void Deregister(Entity e)
     {
         spawnedEntities.Remove(e);
+        foreach (var p in e.Components.OfType<PoweredComp>()) ElectricGrid.UnregisterConsumer(p);
         foreach (var t in e.GetOccupiedTiles()) GetTileAt(t)?.EntitiesOnTile.Remove(e);
     }
 }

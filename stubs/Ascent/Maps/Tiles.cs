@@ -35,4 +35,12 @@ public partial class TileData
     public bool IsEmpty => CurrentTerrain == null && EntitiesOnTile.Count == 0;
 
     public Entity GetEntityOnTile(Func<Entity, bool> predicate) => EntitiesOnTile.FirstOrDefault(predicate);
+
+    /// <summary>The ground the map was made with: current and original at once.</summary>
+    public void SetTerrain(TerrainDec terrain) => CurrentTerrain = originalTerrain = terrain;
+
+    public TerrainDec OriginalTerrain => originalTerrain;
+
+    /// <summary>A loaded tile: its current and original ground as saved.</summary>
+    public void Restore(TerrainDec current, TerrainDec original) => (CurrentTerrain, originalTerrain) = (current, original);
 }
