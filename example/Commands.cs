@@ -20,7 +20,7 @@ public static partial class Commands
     public static void Run(string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var command = typeof(Commands).GetMethod(words[0], BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.IgnoreCase)
+        var command = typeof(Commands).GetMethod(words[0], BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.IgnoreCase, null, new[] { typeof(string[]) }, null)
             ?? throw new ArgumentException("no command " + words[0]);
         command.Invoke(null, new object[] { words.Skip(1).ToArray() });
     }
@@ -66,7 +66,7 @@ public static partial class Commands
     private static void Roof(string[] a)
     {
         var floor = Dec.Database<TerrainDec>.List.First(t => t.IsBuildable);
-        foreach (var p in Area(a, 0)) Here.GetTileAt(p + new Vector3I(0, 1, 0)).SetTerrain(floor);
+        foreach (var p in Area(a, 0)) { Here.GetTileAt(p + new Vector3I(0, 1, 0)).SetTerrain(floor); Here.InvalidateTile(p + new Vector3I(0, 1, 0)); }
     }
 
     /// <summary>spawn DEC X Z [COUNT]: any dec's entity on a ground tile (a stack of COUNT).</summary>

@@ -20,6 +20,11 @@ public class PatchTests
         {
             Assert.Equal(classes, GamePatches.Apply(harmony, mod));
         }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        finally
+        {
+            // Harmony unpatches by patch method, whoever applied it: the mod's own patches go too and are put back.
+            harmony.UnpatchAll(harmony.Id);
+            GamePatches.Apply(new Harmony(FarmingMod.ModId), mod);
+        }
     }
 }

@@ -23,11 +23,16 @@ public partial class TaskWorker
 
 public partial class TaskWorker_Plant : TaskWorker
 {
-    /// <summary>Sowing or tending <paramref name="crop"/> on one grow-zone tile (later work).</summary>
+    /// <summary>Work for <paramref name="crop"/> on one grow-zone tile: sow it where no plant stands, cut it once grown.</summary>
     public bool TryGetTaskForTile(Agent agent, Vector3I pos, PlantDec crop, ref Task task)
     {
         task = null;
-        return false;
+        var tile = agent?.Map?.GetTileAt(pos);
+        if (tile == null || crop == null) return false;
+        var plant = tile.EntitiesOnTile.OfType<Plant>().FirstOrDefault();
+        if (plant == null) task = new TaskSowPlant(agent, crop, pos);
+        else if (plant.Dec == crop && plant.GetGrowthStage() == GrowthStage.Mature) task = new TaskCutPlant(agent, plant);
+        return task != null;
     }
 }
 

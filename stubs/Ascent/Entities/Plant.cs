@@ -27,7 +27,11 @@ public partial class Plant : StaticEntity
     public GrowthStage GetGrowthStage() =>
         growth >= 1f ? GrowthStage.Mature : growth > 0f ? GrowthStage.Growing : GrowthStage.Seedling;
 
-    public override void MakeInfoReadout(Control parent) => base.MakeInfoReadout(parent);
+    public override void MakeInfoReadout(Control parent)
+    {
+        base.MakeInfoReadout(parent);
+        Ascent.UI.WidgetMaker.MakeText("Growth", $"Growth {growth:P0}", parent);
+    }
 }
 
 public partial class FruitCarrierProps : IComponentProps
