@@ -26,6 +26,65 @@ public partial class MoodTracker
 
     public void ResetCurrentMood() =>
         CurrentMood = Math.Clamp(BaseMood + TimedEffects.Keys.Sum(e => e.MoodOffset), 0f, 1f);
+
+    private double sinceConditions = 1;
+    private readonly Dictionary<MoodConditionDec, MoodEffectDec> fromConditions = new();
+
+    /// <summary>The human's frame: timed effects count down; about once a game hour each condition's worker is asked.</summary>
+    public void Update(double hours)
+    {
+        foreach (var e in TimedEffects.Keys.ToList())
+            if ((TimedEffects[e] -= (float)hours) <= 0) TimedEffects.Remove(e);
+        if ((sinceConditions += hours) >= 1)
+        {
+            sinceConditions = 0;
+            foreach (var c in Dec.Database<MoodConditionDec>.List)
+            {
+                MoodEffectDec effect = null;
+                if (c.Worker == null || !c.Worker.ShouldApplyTo(Owner, out effect)) effect = null;
+                if (fromConditions.TryGetValue(c, out var old) && old != null && old != effect) TimedEffects.Remove(old);
+                if (effect != null) TimedEffects[effect] = effect.DurationHours;
+                fromConditions[c] = effect;
+            }
+        }
+        ResetCurrentMood();
+    }
+}
+
+/// <summary>A standing mood condition: its worker decides, about hourly, which effect applies.</summary>
+public partial class MoodConditionDec : Dec.Dec
+{
+    public Type WorkerClass;
+    public MoodConditionWorker Worker;
+
+    public override void PostLoad(Action<string> reporter)
+    {
+        if (Worker == null && WorkerClass != null) Worker = (MoodConditionWorker)Activator.CreateInstance(WorkerClass);
+    }
+}
+
+public partial class Human
+{
+    public override void Update(double deltaTime)
+    {
+        base.Update(deltaTime);
+        UpdateBody(deltaTime / 60.0);
+        Mood.Update(deltaTime / 60.0);
+    }
+
+    /// <summary>The timed moods go into the save with their hours left.</summary>
+    public override void SaveState(IDictionary<string, string> state)
+    {
+        base.SaveState(state);
+        foreach (var (effect, hours) in Mood.TimedEffects) state["mood:" + effect.DecName] = Num(hours);
+    }
+
+    public override void LoadState(IDictionary<string, string> state)
+    {
+        base.LoadState(state);
+        foreach (var (k, v) in state.Where(kv => kv.Key.StartsWith("mood:")))
+            Mood.AddTimedMoodEffect(global::Dec.Database<MoodEffectDec>.Get(k.Substring(5)), (float)Num(v));
+    }
 }
 
 /// <summary>Decides whether a condition's mood effect applies to a survivor.</summary>
