@@ -71,7 +71,9 @@ public partial class ToilDepositCraftingMaterial : Toil
     public override bool DoWork(double deltaTime)
     {
         Progress += (float)(deltaTime / DepositSeconds);
-        return Progress >= 1f;
+        if (Progress < 1f) return false;
+        Deposit();
+        return true;
     }
 }
 
@@ -81,7 +83,12 @@ public partial class ToilCraft : Toil
     /// <summary>What the craft made, once done.</summary>
     public List<Entity> Output;
 
-    public ToilCraft(Agent agent, CraftingBill bill) : base(agent) { this.bill = bill; }
+    /// <summary>Plays the station's own "_Work" clip, else the plain craft.</summary>
+    public ToilCraft(Agent agent, CraftingBill bill) : base(agent)
+    {
+        this.bill = bill;
+        AnimType = Dec.Database<ActionAnimType>.Get(bill?.Station?.Dec?.DecName + "_Work") ?? Dec.Database<ActionAnimType>.Get("Craft");
+    }
 
     /// <summary>Progress is in work seconds: time x the crafting stat x WorkSpeedMult.</summary>
     public override bool DoWork(double deltaTime)
@@ -89,7 +96,9 @@ public partial class ToilCraft : Toil
         var recipe = bill?.OutputItem?.Recipe;
         float stat = recipe?.CraftingStat == null || Agent == null ? 1f : Agent.Stats.GetValue(recipe.CraftingStat);
         Progress += (float)(deltaTime * stat * WorkSpeedMult);
-        return Progress >= (recipe?.WorkAmount ?? 0f);
+        if (Progress < (recipe?.WorkAmount ?? 0f)) return false;
+        Finish();
+        return true;
     }
 }
 
@@ -103,7 +112,9 @@ public partial class ToilEat : Toil
     public override bool DoWork(double deltaTime)
     {
         Progress += (float)(deltaTime / EatSeconds);
-        return Progress >= 1f;
+        if (Progress < 1f) return false;
+        Consume();
+        return true;
     }
 }
 
