@@ -73,8 +73,11 @@ public partial class ComplexHealthTracker : HealthTracker
         if (Props.Body != null && Props.Body.AllParts.TryGetValue(part, out var data)) RecalculateCapacitiesFor(data);
     }
 
-    /// <summary>Refreshes what one part's injuries take from the body's capacities (later work).</summary>
-    private void RecalculateCapacitiesFor(BodyPartData part) { }
+    /// <summary>At this pain or more the body gives way: the agent is downed.</summary>
+    public const float DownedAtPain = 0.7f;
+
+    /// <summary>Refreshes what one part's injuries take from the body's capacities: only whether it is downed.</summary>
+    private void RecalculateCapacitiesFor(BodyPartData part) => IsDowned = !IsDead && Pain >= DownedAtPain;
 }
 
 public partial class Injury
