@@ -46,6 +46,6 @@ public partial class LightEmitterComponent : Component
 {
     public LightEmitterComponent(IComponentProps props, Entity entity) : base(props, entity) { }
 
-    /// <summary>Adds this emitter's light to the map's light (later work).</summary>
-    public void MergeWith(Lighting lighting) { }
+    /// <summary>Adds this emitter's light to the map's light; the map calls it when it rebuilds its light.</summary>
+    public void MergeWith(Lighting lighting) => lighting?.Merge(Entity, (Props as LightEmitterProps)?.Radius ?? 0f);
 }

@@ -52,14 +52,15 @@ public partial class Map
     /// <summary>A snapshot of the spawned entities of a type.</summary>
     public IEnumerable<T> GetSpawnedEntities<T>() where T : Entity => spawnedEntities.OfType<T>().ToList();
 
-    /// <summary>A tile changed (terrain, roof): caches and meshes over it are rebuilt (later work).</summary>
-    public void InvalidateTile(Vector3I pos) { }
+    /// <summary>A tile changed (terrain, roof): the sky light over its column is rebuilt (caches and meshes: later work).</summary>
+    public void InvalidateTile(Vector3I pos) => Lighting.UpdateSky(pos.X, pos.Z);
 
     /// <summary>Adds a spawned entity; all but agents (which move) are listed on their tiles.</summary>
     internal void Register(Entity e)
     {
         spawnedEntities.Add(e);
         foreach (var p in e.Components.OfType<PoweredComp>()) ElectricGrid.RegisterConsumer(p);
+        if (e.HasComponent<LightEmitterComponent>()) Lighting.InvalidateLightEmitter(e);
         if (e is Agent) return;
         foreach (var t in e.GetOccupiedTiles()) GetTileAt(t)?.EntitiesOnTile.Add(e);
     }
@@ -68,6 +69,7 @@ public partial class Map
     {
         spawnedEntities.Remove(e);
         foreach (var p in e.Components.OfType<PoweredComp>()) ElectricGrid.UnregisterConsumer(p);
+        Lighting.Forget(e);
         foreach (var t in e.GetOccupiedTiles()) GetTileAt(t)?.EntitiesOnTile.Remove(e);
     }
 }

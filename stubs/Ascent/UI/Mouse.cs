@@ -1,6 +1,7 @@
 // Stand-in for the game (Ascent): mouse modes (placing furniture) and the selection.
 using System.Collections.Generic;
 using Ascent.Entities;
+using Godot;
 
 namespace Ascent.UI;
 
@@ -16,14 +17,34 @@ public partial class MouseModePlaceFurniture : MouseMode
     private readonly BuildSiteFurnitureSpawner buildSiteFurnitureSpawner;
 
     public MouseModePlaceFurniture(BuildSiteFurnitureSpawner spawner) { buildSiteFurnitureSpawner = spawner; }
+
+    /// <summary>Placing ends (another mode takes over): the preview goes.</summary>
+    public void Exit() => buildSiteFurnitureSpawner?.Clear();
 }
 
 /// <summary>Shows the furniture being placed as a preview entity.</summary>
 public partial class BuildSiteFurnitureSpawner
 {
     private Entity previewEntity;
+    private MeshInstance3D previewNode;
 
     public BuildSiteFurnitureSpawner(Entity preview) { previewEntity = preview; }
+
+    /// <summary>A build site of the furniture, unspawned, drawn at a spot under the scene root.</summary>
+    public BuildSiteFurnitureSpawner(EntityDec furniture, Vector3 at)
+    {
+        var site = new BuildSiteFurnitureDec { DecName = furniture.DecName + "_BuildSite", Building = furniture, Renderer = furniture.Renderer };
+        previewEntity = site.MakeEntity();
+        previewEntity.PositionWorld = at;
+        previewNode = (previewEntity.Renderer as MeshRenderer)?.GetRenderNode();
+        if (previewNode != null) (Godot.Engine.GetMainLoop() as SceneTree)?.Root.AddChild(previewNode);
+    }
+
+    public void Clear()
+    {
+        if (GodotObject.IsInstanceValid(previewNode)) previewNode.QueueFree();
+        previewNode = null;
+    }
 }
 
 public static partial class Selection
@@ -31,4 +52,11 @@ public static partial class Selection
     private static readonly List<Entity> selected = new();
 
     public static bool IsSelected(Entity entity) => entity != null && selected.Contains(entity);
+
+    /// <summary>The player clicks an entity: it alone is selected (null clears the selection).</summary>
+    public static void Select(Entity entity)
+    {
+        selected.Clear();
+        if (entity != null) selected.Add(entity);
+    }
 }

@@ -1,0 +1,53 @@
+// Machines: selecting, placing furniture, a render node's pieces, the light on a tile, and the mod's description lines.
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using Ascent.Entities;
+using Ascent.UI;
+using Godot;
+
+namespace Example;
+
+public static partial class Commands
+{
+    /// <summary>select X Z [DEC] | select none: the player clicks an entity (or clears the selection).</summary>
+    private static void Select(string[] a) => Selection.Select(a[0] == "none" ? null : EntityAt(a[0], a[1], a.Length > 2 ? a[2] : null));
+
+    /// <summary>place DEC X Z | place none: the player picks furniture to build; its preview shows over the tile.</summary>
+    private static void Place(string[] a)
+    {
+        (Mouse.ActiveMode as MouseModePlaceFurniture)?.Exit();
+        Mouse.ActiveMode = a[0] == "none" ? null
+            : new MouseModePlaceFurniture(new BuildSiteFurnitureSpawner(DecOf<EntityDec>(a[0]), new Vector3(I(a[1]), 0, I(a[2]))));
+    }
+
+    /// <summary>describe CLASS: the mod's own description lines of one part (GrowLamp, SoilConditioner, HydroponicsBay, Compost).</summary>
+    private static void Describe(string[] a)
+    {
+        var type = AppDomain.CurrentDomain.GetAssemblies().First(x => x.GetName().Name == "AshFarming").GetType("AshFarming." + a[0])
+            ?? throw new ArgumentException("no part " + a[0]);
+        foreach (var line in (IEnumerable)type.GetMethod("Describe", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null))
+            Console.WriteLine("    " + line);
+    }
+
+    /// <summary>parts X Z [DEC]: the pieces of an entity's render node, with glow and light.</summary>
+    private static void Parts(string[] a)
+    {
+        var e = EntityAt(a[0], a[1], a.Length > 2 ? a[2] : null);
+        var node = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(e.Renderer) as Node3D
+            ?? throw new ArgumentException("no render node");
+        Console.WriteLine($"  {e.Dec?.DecName} node at {node.Position}");
+        foreach (var c in node.GetChildren())
+            Console.WriteLine($"    {c.Name}" + c switch
+            {
+                OmniLight3D l => $": light {l.LightEnergy:0.00}",
+                MeshInstance3D m => $": shown {m.Visible}" + (m.MaterialOverride is StandardMaterial3D s && s.EmissionEnabled ? $", glow {s.EmissionEnergyMultiplier:0.00}" : ""),
+                _ => "",
+            });
+    }
+
+    /// <summary>light X Z: the map's light on a ground tile now.</summary>
+    private static void Light(string[] a) =>
+        Console.WriteLine($"  light at {a[0]} {a[1]}: {Here.Lighting.GetLightDataAt(new Vector3I(I(a[0]), 0, I(a[1]))):0.00}");
+}
