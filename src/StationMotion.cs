@@ -182,7 +182,8 @@ internal static class StationMotion
 
     private static bool Animated(string decName) =>
         Turning.ContainsKey(decName) || Hearths.ContainsKey(decName) || Wheels.ContainsKey(decName)
-        || Beacons.ContainsKey(decName) || Belts.ContainsKey(decName) || Tools.ContainsKey(decName);
+        || Beacons.ContainsKey(decName) || Belts.ContainsKey(decName) || Tools.ContainsKey(decName)
+        || decName == StationSounds.Bench;
 
     private static bool Has(Entity e, EntityDec dec) => e?.Dec == dec;
 
@@ -792,8 +793,8 @@ internal static class StationMotion
         internal static void Postfix(ToilCraft __instance, CraftingBill ___bill)
         {
             if (___bill?.Station?.Dec is null) return;
-            // Only stations with something to animate get stamped. Fans are not listed here
-            // because they follow the game's clock, not work.
+            // Only stations with something to animate, and the bench whose strokes follow the work,
+            // get stamped. Fans are not listed here because they follow the game's clock, not work.
             if (!Animated(___bill.Station.Dec.DecName)) return;
             // The table holds each entry only as long as its station lives, so removed stations
             // need no cleanup here.

@@ -22,7 +22,7 @@ namespace AshFarming
         private enum When { Worked, Powered }
 
         // dec name of the herbal bench, which gets strokes instead of a loop.
-        private const string Bench = "AshFarm_HerbalBench";
+        internal const string Bench = "AshFarm_HerbalBench";
 
         /// <summary>
         /// State of one station's sound. P is null only for the herbal bench, which gets strokes

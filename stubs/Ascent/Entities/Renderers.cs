@@ -59,6 +59,7 @@ public partial class MeshRenderer : EntityRenderer
             Name = Owner?.Dec?.DecName ?? "Entity",
             MaterialOverride = (Props as MeshRendererProps)?.Material,
         };
+        if ((Props as MeshRendererProps)?.AttachedVfx?.Instantiate() is { } vfx) RenderNode.AddChild(vfx);
         OnMove();
         return RenderNode;
     }
