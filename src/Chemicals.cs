@@ -815,10 +815,10 @@ namespace AshFarming
                     }
                     try
                     {
-                        // Drains sleep at 0.03125 per game hour since the later of the last roll
+                        // Drains sleep at SleepPerHour per game hour since the later of the last roll
                         // and the end of the high. From 110 to 111 with the high ending at 108,
-                        // that is −0.03125.
-                        who.Needs.AddValue(NeedDecOf.Sleep, -(float)(0.03125 * (now - Math.Max(burn.LastRoll, burn.HighUntil))));
+                        // that is −0.0625.
+                        who.Needs.AddValue(NeedDecOf.Sleep, -(float)(SleepPerHour * (now - Math.Max(burn.LastRoll, burn.HighUntil))));
                     }
                     catch { }
                     burn.LastRoll = now;
