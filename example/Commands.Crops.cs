@@ -1,4 +1,4 @@
-// Crops: a colonist's Plants skill, a plant's growth, a grow zone's readout, a crop's info rows, its fruit, and what lies on the ground.
+// Crops: a colonist's Plants skill, a plant's growth, a grow zone's readout, a crop's info rows and its fruit.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -39,12 +39,6 @@ public static partial class Commands
     private static void Rows(string[] a)
     {
         foreach (var r in DecOf<PlantDec>(a[0]).GetInfoReadout()) Console.WriteLine($"    {r.Label}: {r.Value}");
-    }
-
-    /// <summary>ground: every item lying on the map, with its count.</summary>
-    private static void Ground(string[] a)
-    {
-        foreach (var i in Here.GetSpawnedEntities<Item>()) Console.WriteLine($"  {i.Dec.DecName} x{i.StackCount} at {i.PositionWorld.ToMapSpace()}");
     }
 
     private static Node FruitNode(Plant p) =>
