@@ -9,6 +9,8 @@ using Ascent.Worlds;
 using Godot;
 using Xunit;
 
+using static AshFarming.Tests.Colony;
+
 namespace AshFarming.Tests;
 
 [Collection("game")]
@@ -20,13 +22,6 @@ public class MachineTests
         var map = Game.NewMap(new Vector3I(16, 3, 16), Dec.Database<TerrainDec>.Get(ground));
         World.Active.Time.CurrentTime = TimeSpan.FromHours(hour);
         return map;
-    }
-
-    static T Spawn<T>(Map map, string dec, int x, int z) where T : Entity
-    {
-        var e = (T)Dec.Database<EntityDec>.Get(dec).MakeEntity();
-        e.Spawn(map, new Vector3(x, 0, z));
-        return e;
     }
 
     static MeshInstance3D NodeOf(Entity e) =>

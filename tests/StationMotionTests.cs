@@ -11,33 +11,13 @@ using Ascent.Maps;
 using Godot;
 using Xunit;
 
+using static AshFarming.Tests.Colony;
+
 namespace AshFarming.Tests;
 
 [Collection("game")]
 public class StationMotionTests
 {
-    static Map NewMap()
-    {
-        Game.NewWorld();
-        return Game.NewMap(new Vector3I(16, 3, 16), Dec.Database<TerrainDec>.Get("RegularSoil"));
-    }
-
-    static T Spawn<T>(Map map, string dec, int x, int z, int count = 1) where T : Entity
-    {
-        var e = (T)Dec.Database<EntityDec>.Get(dec).MakeEntity();
-        if (e is Item i) i.StackCount = count;
-        e.Spawn(map, new Vector3(x, 0, z));
-        return e;
-    }
-
-    static Human Colonist(Map map, int x, int z)
-    {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
-        h.Spawn(map, new Vector3(x, 0, z));
-        return h;
-    }
-
     static CraftingStation Station(Map map, string dec, int x, int z, string item)
     {
         var s = Spawn<CraftingStation>(map, dec, x, z);
@@ -62,12 +42,10 @@ public class StationMotionTests
         while (clock.Elapsed.TotalSeconds < seconds) { Game.Frame(); each?.Invoke(); Thread.Sleep(15); }
     }
 
-    static int Lying(Map map, string dec) => map.GetSpawnedEntities<Item>().Where(i => i.Dec.DecName == dec).Sum(i => i.StackCount);
-
     [Fact]
     public void AWorkedQuernTurnsItsCrankWhereItsClipPutsTheHandAndAnIdleOneComesToRest()
     {
-        var map = NewMap();
+        var map = NewMap(16);
         var quern = Station(map, "AshFarm_HandQuern", 5, 5, "AshFarm_Flour");
         Spawn<Item>(map, "AshFarm_WheatGrain", 3, 3, 2);
         var ada = Colonist(map, 5, 8);
@@ -96,7 +74,7 @@ public class StationMotionTests
     [Fact]
     public void AWorkedMillRunsItsPulleysBeltAndBeaconAndThePulleysEaseToRestAfter()
     {
-        var map = NewMap();
+        var map = NewMap(16);
         var mill = Station(map, Mill.MillName, 5, 5, "AshFarm_Flour");
         Spawn<Item>(map, "AshFarm_WheatGrain", 3, 3, 2);
         Colonist(map, 5, 8);
@@ -120,7 +98,7 @@ public class StationMotionTests
     [Fact]
     public void AWorkedOvenLightsItsFireTakesItsPeelFromDoughToEmptyAndPutsItAllOutAfter()
     {
-        var map = NewMap();
+        var map = NewMap(16);
         var oven = Station(map, OvenFuel.OvenName, 5, 5, "AshFarm_BreadLoaf");
         Spawn<Item>(map, "AshFarm_Flour", 3, 3, 2);
         var ada = Colonist(map, 8, 8);
@@ -155,7 +133,7 @@ public class StationMotionTests
     [Fact]
     public void AWorkedQuernsLoopFadesInThenStopsTheBenchStrikesItsMortarAndADrinkGulps()
     {
-        var map = NewMap();
+        var map = NewMap(16);
         var quern = Station(map, "AshFarm_HandQuern", 3, 3, "AshFarm_Flour");
         Spawn<Item>(map, "AshFarm_WheatGrain", 3, 6, 2);
         var bench = Station(map, "AshFarm_HerbalBench", 12, 3, "AshFarm_BloodrootInjector");

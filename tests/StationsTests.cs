@@ -15,33 +15,13 @@ using Godot;
 using RenriMex.NativeKit;
 using Xunit;
 
+using static AshFarming.Tests.Colony;
+
 namespace AshFarming.Tests;
 
 [Collection("game")]
 public class StationsTests
 {
-    static Map NewMap()
-    {
-        Game.NewWorld();
-        return Game.NewMap(new Vector3I(12, 3, 12), Dec.Database<TerrainDec>.Get("RegularSoil"));
-    }
-
-    static T Spawn<T>(Map map, string dec, int x, int z, int count = 1) where T : Entity
-    {
-        var e = (T)Dec.Database<EntityDec>.Get(dec).MakeEntity();
-        if (e is Item i) i.StackCount = count;
-        e.Spawn(map, new Vector3(x, 0, z));
-        return e;
-    }
-
-    static Human Colonist(Map map, int x, int z)
-    {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
-        h.Spawn(map, new Vector3(x, 0, z));
-        return h;
-    }
-
     static void Give(Human h, string dec, int count)
     {
         var item = (Item)Dec.Database<ItemDec>.Get(dec).MakeEntity();
@@ -62,8 +42,6 @@ public class StationsTests
     {
         for (int f = 0; f < frames; f++) { Game.Frame(); each(); }
     }
-
-    static int Lying(Map map, string dec) => map.GetSpawnedEntities<Item>().Where(i => i.Dec.DecName == dec).Sum(i => i.StackCount);
 
     static void Rain(double precip) =>
         Shared.Publish("renrimex.world", "weather", 1, () => new Dictionary<string, object> { ["Precip"] = precip });
