@@ -25,16 +25,11 @@ public partial class RigRenderer
 
     public override void Clear()
     {
-        if (GodotObject.IsInstanceValid(RenderNode)) RenderNode.QueueFree();
+        Free(RenderNode);
         RenderNode = null;
     }
 
-    public override void OnMove()
-    {
-        if (RenderNode == null || Owner == null) return;
-        RenderNode.Position = Owner.PositionWorld;
-        RenderNode.Rotation = Owner.Rotation;
-    }
+    public override void OnMove() => Place(RenderNode);
 
     /// <summary>Each frame the tree is told what the agent does: its toil's action, its walk, its posture.</summary>
     public override void OnUpdate()

@@ -32,6 +32,19 @@ public partial class EntityRenderer
 
     /// <summary>The entity left the map: its node goes.</summary>
     public virtual void Clear() { }
+
+    protected static void Free(Node node)
+    {
+        if (GodotObject.IsInstanceValid(node)) node.QueueFree();
+    }
+
+    /// <summary>Puts a render node where its entity stands.</summary>
+    protected void Place(Node3D node)
+    {
+        if (node == null || Owner == null) return;
+        node.Position = Owner.PositionWorld;
+        node.Rotation = Owner.Rotation;
+    }
 }
 
 public partial class MeshRendererProps : IRendererProps
@@ -68,16 +81,11 @@ public partial class MeshRenderer : EntityRenderer
 
     public override void Clear()
     {
-        if (GodotObject.IsInstanceValid(RenderNode)) RenderNode.QueueFree();
+        Free(RenderNode);
         RenderNode = null;
     }
 
-    public override void OnMove()
-    {
-        if (RenderNode == null || Owner == null) return;
-        RenderNode.Position = Owner.PositionWorld;
-        RenderNode.Rotation = Owner.Rotation;
-    }
+    public override void OnMove() => Place(RenderNode);
 }
 
 public partial class PlantRendererProps : MeshRendererProps
