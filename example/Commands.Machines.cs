@@ -1,6 +1,5 @@
-// Machines: selecting, placing furniture, a render node's pieces, the light on a tile, and the mod's description lines.
+// Machines: selecting, placing furniture, a render node's pieces, and the light on a tile.
 using System;
-using System.Collections;
 using System.Linq;
 using System.Reflection;
 using Ascent.Entities;
@@ -20,15 +19,6 @@ public static partial class Commands
         (Mouse.ActiveMode as MouseModePlaceFurniture)?.Exit();
         Mouse.ActiveMode = a[0] == "none" ? null
             : new MouseModePlaceFurniture(new BuildSiteFurnitureSpawner(DecOf<EntityDec>(a[0]), new Vector3(I(a[1]), 0, I(a[2]))));
-    }
-
-    /// <summary>describe CLASS: the mod's own description lines of one part (GrowLamp, SoilConditioner, HydroponicsBay, Compost).</summary>
-    private static void Describe(string[] a)
-    {
-        var type = AppDomain.CurrentDomain.GetAssemblies().First(x => x.GetName().Name == "AshFarming").GetType("AshFarming." + a[0])
-            ?? throw new ArgumentException("no part " + a[0]);
-        foreach (var line in (IEnumerable)type.GetMethod("Describe", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null))
-            Console.WriteLine("    " + line);
     }
 
     /// <summary>parts X Z [DEC]: the pieces of an entity's render node, with glow and light.</summary>
