@@ -17,8 +17,8 @@ public partial class PoweredComp : Component
 {
     public PoweredComp(IComponentProps props, Entity entity) : base(props, entity) { }
 
-    /// <summary>Set by the electric grid each time it balances.</summary>
-    public bool HasPower { get; set; }
+    /// <summary>On its map's grid while the grid is fed.</summary>
+    public bool HasPower => Entity?.Map?.ElectricGrid.Feeds(this) == true;
     public int Consumption => (Props as PoweredProps)?.Consumption ?? 0;
 }
 

@@ -117,12 +117,8 @@ public static partial class Game
             EntitySpawner.ProcessQueues();
             double dt = delta * w.Time.TimeScale;
             foreach (var map in w.Maps)
-            {
-                var all = map.GetSpawnedEntities<Entity>();
-                map.ElectricGrid.Balance(all.SelectMany(e => e.Components.OfType<PoweredComp>()));
-                foreach (var e in all)
+                foreach (var e in map.GetSpawnedEntities<Entity>())
                     if (e.IsSpawned) e.Update(dt);
-            }
         }
         Tree.RunFrame(delta);
     }

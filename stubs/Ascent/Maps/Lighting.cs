@@ -96,9 +96,6 @@ public partial class ElectricGrid
     /// <summary>Whether the map's generators feed the grid (the player's power switch).</summary>
     public bool Supply = true;
 
-    /// <summary>Each frame: a consumer on the grid has power while the grid is fed; one off it has none.</summary>
-    public void Balance(IEnumerable<PoweredComp> onMap)
-    {
-        foreach (var p in onMap) p.HasPower = Supply && consumers.Contains(p);
-    }
+    /// <summary>A consumer on the grid has power while the grid is fed; one off it has none.</summary>
+    public bool Feeds(PoweredComp consumer) => Supply && consumers.Contains(consumer);
 }
