@@ -99,15 +99,7 @@ namespace RenriMex.NativeKit
         public bool TryQuery<T>(string owner, string name, int version, out T value) => Shared.TryRead(owner, name, version, out value);
 
         /// <summary>The bus shared by every mod in the process, in AppDomain data.</summary>
-        private static Dictionary<string, List<Action<object>>> Bus()
-        {
-            lock (Gate)
-            {
-                if (AppDomain.CurrentDomain.GetData(BusKey) is not Dictionary<string, List<Action<object>>> bus)
-                    AppDomain.CurrentDomain.SetData(BusKey, bus = new Dictionary<string, List<Action<object>>>());
-                return bus;
-            }
-        }
+        private static Dictionary<string, List<Action<object>>> Bus() => Shared.InDomain<Dictionary<string, List<Action<object>>>>(BusKey);
 
         private void Guard(string what, Action a)
         {

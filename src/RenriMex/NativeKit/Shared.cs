@@ -13,13 +13,15 @@ namespace RenriMex.NativeKit
         private const string Key = "renrimex.nativekit.shared";
         private static readonly object Gate = new();
 
-        private static Dictionary<string, Func<object>> Registry()
+        private static Dictionary<string, Func<object>> Registry() => InDomain<Dictionary<string, Func<object>>>(Key);
+
+        /// <summary>The object every copy of the kit in the process shares under a key of AppDomain data.</summary>
+        internal static T InDomain<T>(string key) where T : class, new()
         {
             lock (Gate)
             {
-                if (AppDomain.CurrentDomain.GetData(Key) is not Dictionary<string, Func<object>> r)
-                    AppDomain.CurrentDomain.SetData(Key, r = new Dictionary<string, Func<object>>());
-                return r;
+                if (AppDomain.CurrentDomain.GetData(key) is not T shared) AppDomain.CurrentDomain.SetData(key, shared = new T());
+                return shared;
             }
         }
 
