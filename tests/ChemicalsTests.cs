@@ -11,35 +11,19 @@ using Godot;
 using RenriMex.NativeKit;
 using Xunit;
 
+using static AshFarming.Tests.Colony;
+
 namespace AshFarming.Tests;
 
 [Collection("game")]
 public class ChemicalsTests
 {
-    private static Human Colonist(string name, int x, int z)
-    {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
-        h.Name = new AgentName { FullName = name, ShortName = name };
-        h.Spawn(World.Active.ActiveMap, new Vector3(x, 0, z));
-        return h;
-    }
+    private static Human Colonist(string name, int x, int z) => Colony.Colonist(World.Active.ActiveMap, x, z, name);
 
-    private static Item Stack(string dec, int count, int x, int z)
-    {
-        var item = (Item)Dec.Database<EntityDec>.Get(dec).MakeEntity();
-        item.StackCount = count;
-        item.Spawn(World.Active.ActiveMap, new Vector3(x, 0, z));
-        return item;
-    }
+    private static Item Stack(string dec, int count, int x, int z) => Spawn<Item>(World.Active.ActiveMap, dec, x, z, count);
 
     /// <summary>A fresh world at speed 16, so that a 4-second drink takes a quarter of a real second.</summary>
-    private static void NewColony(float speed = 16f)
-    {
-        Game.NewWorld();
-        Game.NewMap(new Vector3I(12, 3, 12), Dec.Database<TerrainDec>.Get("RegularSoil"));
-        World.Active.Time.TimeScale = speed;
-    }
+    private static void NewColony(float speed = 16f) => NewMap(speed: speed);
 
     /// <summary>Clicks the item's context action for the colonist, gathered from every task worker.</summary>
     private static void Order(Human who, Item item, string label) =>

@@ -15,13 +15,7 @@ namespace AshFarming.Tests;
 [Collection("game")]
 public class CropTests
 {
-    static Map NewMap(double hour = 12)
-    {
-        Game.NewWorld();
-        var map = Game.NewMap(new Vector3I(12, 3, 12), Dec.Database<TerrainDec>.Get("RegularSoil"));
-        World.Active.Time.CurrentTime = TimeSpan.FromHours(hour);
-        return map;
-    }
+    static Map NewMap(double hour = 12) => Colony.NewMap(hour: hour);
 
     static T Spawn<T>(Map map, string dec, int x, int z, float growth = 0) where T : Entity
     {
@@ -37,10 +31,8 @@ public class CropTests
 
     static Human Colonist(Map map, int skill)
     {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
+        var h = Colony.Colonist(map, 0, 0);
         h.Skills.Levels[SkillDecOf.Plants] = skill;
-        h.Spawn(map, new Vector3(0, 0, 0));
         return h;
     }
 

@@ -17,30 +17,12 @@ namespace AshFarming.Tests;
 [Collection("game")]
 public class FoodTests
 {
-    private static Map NewMap(float speed = 60f)
-    {
-        Game.NewWorld();
-        var map = Game.NewMap(new Vector3I(12, 3, 12), Dec.Database<TerrainDec>.Get("RegularSoil"));
-        World.Active.Time.TimeScale = speed;
-        return map;
-    }
+    private static Map NewMap(float speed = 60f) => Colony.NewMap(speed: speed);
 
-    private static T Spawn<T>(string dec, int x, int z, int count = 1) where T : Entity
-    {
-        var e = Dec.Database<EntityDec>.Get(dec).MakeEntity();
-        if (e is Item i) i.StackCount = count;
-        e.Spawn(World.Active.ActiveMap, new Vector3(x, 0, z));
-        return (T)e;
-    }
+    private static T Spawn<T>(string dec, int x, int z, int count = 1) where T : Entity =>
+        Colony.Spawn<T>(World.Active.ActiveMap, dec, x, z, count);
 
-    private static Human Colonist(string name)
-    {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
-        h.Name = new AgentName { FullName = name, ShortName = name };
-        h.Spawn(World.Active.ActiveMap, new Vector3(1, 0, 1));
-        return h;
-    }
+    private static Human Colonist(string name) => Colony.Colonist(World.Active.ActiveMap, 1, 1, name);
 
     private static string SaveAndLoad()
     {

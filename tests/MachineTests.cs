@@ -16,13 +16,7 @@ namespace AshFarming.Tests;
 [Collection("game")]
 public class MachineTests
 {
-    static Map NewMap(string ground = "RegularSoil", double hour = 12)
-    {
-        Game.NewWorld();
-        var map = Game.NewMap(new Vector3I(16, 3, 16), Dec.Database<TerrainDec>.Get(ground));
-        World.Active.Time.CurrentTime = TimeSpan.FromHours(hour);
-        return map;
-    }
+    static Map NewMap(string ground = "RegularSoil", double hour = 12) => Colony.NewMap(16, hour: hour, ground: ground);
 
     static MeshInstance3D NodeOf(Entity e) =>
         (MeshInstance3D)typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Renderer);

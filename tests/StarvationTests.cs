@@ -15,19 +15,11 @@ namespace AshFarming.Tests;
 public class StarvationTests
 {
     /// <summary>A fresh world at speed 120: one game hour per starvation sample.</summary>
-    private static void NewColony()
-    {
-        Game.NewWorld();
-        Game.NewMap(new Vector3I(10, 2, 10), Dec.Database<TerrainDec>.Get("RegularSoil"));
-        World.Active.Time.TimeScale = 120f;
-    }
+    private static void NewColony() => Colony.NewMap(10, 120f);
 
     private static Human Colonist(string name, int x, float food)
     {
-        var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();
-        h.Faction = FactionDecOf.Player;
-        h.Name = new AgentName { FullName = name, ShortName = name };
-        h.Spawn(World.Active.ActiveMap, new Vector3(x, 0, 1));
+        var h = Colony.Colonist(World.Active.ActiveMap, x, 1, name);
         h.Needs.AddValue(NeedDecOf.Food, food - 1f);
         return h;
     }
