@@ -1,4 +1,4 @@
-// Stand-in for the game (Ascent): an agent's frame: its running task, and work found when idle.
+// Stand-in for the game (Ascent): an agent's frame: its running task, work found when idle, a human's body and mood.
 using System.Linq;
 using Ascent.AI;
 
@@ -27,5 +27,16 @@ public partial class Agent
                     return;
                 }
             }
+    }
+}
+
+public partial class Human
+{
+    /// <summary>A human's frame: the agent's, then its body and its mood over the game hours passed.</summary>
+    public override void Update(double deltaTime)
+    {
+        base.Update(deltaTime);
+        UpdateBody(deltaTime / 60.0);
+        Mood.Update(deltaTime / 60.0);
     }
 }

@@ -65,13 +65,6 @@ public partial class MoodConditionDec : Dec.Dec
 
 public partial class Human
 {
-    public override void Update(double deltaTime)
-    {
-        base.Update(deltaTime);
-        UpdateBody(deltaTime / 60.0);
-        Mood.Update(deltaTime / 60.0);
-    }
-
     /// <summary>The timed moods go into the save with their hours left.</summary>
     public override void SaveState(IDictionary<string, string> state)
     {
