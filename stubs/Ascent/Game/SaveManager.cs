@@ -94,10 +94,9 @@ public static partial class SaveManager
             var map = new Map(new Vector3I(row.Size[0], row.Size[1], row.Size[2]));
             map.ElectricGrid.Supply = row.Supply;
             foreach (var (at, t) in row.Tiles)
-            {
                 map.GetTileAt(Cell(at)).Restore(global::Dec.Database<TerrainDec>.Get(t[0]), global::Dec.Database<TerrainDec>.Get(t[1]));
-                map.InvalidateTile(Cell(at));
-            }
+            // Each column's sky once, over the restored ground and roofs.
+            foreach (var t in map.AllTiles().Where(t => t.Coordinates.Y == 0)) map.InvalidateTile(t.Coordinates);
             foreach (var z in row.Zones)
             {
                 var zone = new GrowZone { Crop = global::Dec.Database<PlantDec>.Get(z[0]) };
