@@ -1,7 +1,6 @@
 // Crops: a colonist's Plants skill, a plant's growth, a grow zone's readout, a crop's info rows and its fruit.
 using System;
 using System.Linq;
-using System.Reflection;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
@@ -42,5 +41,5 @@ public static partial class Commands
     }
 
     private static Node FruitNode(Plant p) =>
-        (typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(p.Renderer) as Node)?.GetNodeOrNull<Node>("FruitVisual");
+        (p.Renderer as MeshRenderer)?.Node?.GetNodeOrNull<Node>("FruitVisual");
 }

@@ -1,7 +1,6 @@
 // Machines: selecting, placing furniture, a render node's pieces, and the light on a tile.
 using System;
 using System.Linq;
-using System.Reflection;
 using Ascent.Entities;
 using Ascent.UI;
 using Godot;
@@ -25,7 +24,7 @@ public static partial class Commands
     private static void Parts(string[] a)
     {
         var e = EntityAt(a[0], a[1], a.Length > 2 ? a[2] : null);
-        var node = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(e.Renderer) as Node3D
+        var node = (e.Renderer as MeshRenderer)?.Node
             ?? throw new ArgumentException("no render node");
         Console.WriteLine($"  {e.Dec?.DecName} node at {node.Position}");
         foreach (var c in node.GetChildren())

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Ascent;
 using Ascent.Entities;
 using Godot;
@@ -16,7 +15,7 @@ public static partial class Commands
     private static void Motion(string[] a)
     {
         var e = EntityAt(a[0], a[1], a.Length > 2 ? a[2] : null);
-        var node = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(e.Renderer) as Node
+        var node = (e.Renderer as MeshRenderer)?.Node
             ?? throw new ArgumentException("no render node");
         Console.WriteLine($"  {e.Dec.DecName}:");
         Tree(node, "    ");

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Ascent;
 using Ascent.Engine;
 using Ascent.Entities;
@@ -35,7 +34,7 @@ public static partial class Commands
     /// <summary>bundles X Z: the bundles on a rack's render node, shown or not, and their tint.</summary>
     private static void Bundles(string[] a)
     {
-        var node = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(EntityAt(a[0], a[1]).Renderer) as Node;
+        var node = ((MeshRenderer)EntityAt(a[0], a[1]).Renderer).Node;
         foreach (var b in node.GetChildren().OfType<MeshInstance3D>().Where(b => b.Name.ToString().StartsWith("Bundle")))
             Console.WriteLine($"    {b.Name}: shown {b.Visible}, tint {(b.MaterialOverride as StandardMaterial3D)?.AlbedoColor}");
     }

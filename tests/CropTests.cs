@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Ascent;
 using Ascent.AI;
 using Ascent.Entities;
@@ -147,7 +146,7 @@ public class CropTests
     {
         var map = NewMap();
         var tomato = Spawn<Plant>(map, "AshFarm_TomatoPlant", 2, 2, 1f);
-        var node = (Node)typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tomato.Renderer);
+        var node = ((MeshRenderer)tomato.Renderer).Node;
         Assert.NotNull(node.GetNodeOrNull<MeshInstance3D>("FruitVisual"));
         tomato.Growth = 0.5f;
         Game.RunFrames(1);

@@ -19,7 +19,7 @@ public class MachineTests
     static Map NewMap(string ground = "RegularSoil", double hour = 12) => Colony.NewMap(16, hour: hour, ground: ground);
 
     static MeshInstance3D NodeOf(Entity e) =>
-        (MeshInstance3D)typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Renderer);
+        ((MeshRenderer)e.Renderer).Node;
 
     static bool OnGrid(Map map, Entity e) =>
         ((System.Collections.Generic.List<PoweredComp>)typeof(ElectricGrid).GetField("consumers", BindingFlags.Instance | BindingFlags.NonPublic)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Ascent;
 using Ascent.Engine;
@@ -26,7 +25,7 @@ public class StationMotionTests
     }
 
     static T Piece<T>(Entity e, string name) where T : Node =>
-        ((Node)typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(e.Renderer)).FindChild(name) as T;
+        ((MeshRenderer)e.Renderer).Node.FindChild(name) as T;
 
     // Fast frames (engine time only) until the colonist plays the clip, or a count runs out.
     static void FramesUntil(Func<bool> done, int most = 3000)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Ascent;
@@ -140,7 +139,7 @@ public class StationsTests
         Assert.Contains("Drying: 3 of 6 bundles (10 healroot).", Readout(rack));
         World.Active.Time.TimeScale = 60;
         Game.RunHours(12);
-        var node = (Node)typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(rack.Renderer);
+        var node = ((MeshRenderer)rack.Renderer).Node;
         var bundles = node.GetChildren().OfType<MeshInstance3D>().Where(b => b.Name.ToString().StartsWith("Bundle")).ToList();
         Assert.Equal(3, bundles.Count(b => b.Visible));
         Assert.InRange(((StandardMaterial3D)bundles[0].MaterialOverride).AlbedoColor.B, 0.5f, 0.9f);

@@ -62,6 +62,9 @@ public partial class MeshRenderer : EntityRenderer
 {
     protected MeshInstance3D RenderNode;
 
+    /// <summary>The render node, for the game's own screens.</summary>
+    public MeshInstance3D Node => RenderNode;
+
     public MeshRenderer(Entity owner, IRendererProps props) : base(owner, props) { }
 
     /// <summary>Builds a fresh render node for the entity (call once per node wanted).</summary>
