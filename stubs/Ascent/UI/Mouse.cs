@@ -25,10 +25,7 @@ public partial class MouseModePlaceFurniture : MouseMode
 /// <summary>Shows the furniture being placed as a preview entity.</summary>
 public partial class BuildSiteFurnitureSpawner
 {
-    private Entity previewEntity;
-    private MeshInstance3D previewNode;
-
-    public BuildSiteFurnitureSpawner(Entity preview) { previewEntity = preview; }
+    private readonly Entity previewEntity;
 
     /// <summary>A build site of the furniture, unspawned, drawn at a spot under the scene root.</summary>
     public BuildSiteFurnitureSpawner(EntityDec furniture, Vector3 at)
@@ -36,15 +33,10 @@ public partial class BuildSiteFurnitureSpawner
         var site = new BuildSiteFurnitureDec { DecName = furniture.DecName + "_BuildSite", Building = furniture, Renderer = furniture.Renderer };
         previewEntity = site.MakeEntity();
         previewEntity.PositionWorld = at;
-        previewNode = (previewEntity.Renderer as MeshRenderer)?.GetRenderNode();
-        if (previewNode != null) (Godot.Engine.GetMainLoop() as SceneTree)?.Root.AddChild(previewNode);
+        previewEntity.Renderer?.Build();
     }
 
-    public void Clear()
-    {
-        if (GodotObject.IsInstanceValid(previewNode)) previewNode.QueueFree();
-        previewNode = null;
-    }
+    public void Clear() => previewEntity.Renderer?.Clear();
 }
 
 public static partial class Selection
