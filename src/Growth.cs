@@ -723,7 +723,7 @@ namespace AshFarming
                     job.Given = true; // before Done: whatever Done does, never re-granted
                     // Recorded before Done runs, so the missing-item check stops failing the toil
                     // even if Done throws.
-                    Spent.Add(job.Item, job);
+                    Spent.AddOrUpdate(job.Item, job);
                     // only a human carrier, and only while the station still stands
                     if (___Agent is Human h && !job.Station.IsDestroyed)
                     {

@@ -77,6 +77,25 @@ public class StationsTests
     }
 
     [Fact]
+    public void TheRestOfAStackThatDidNotFitIsLoadedByHandIntoTheNextOven()
+    {
+        var map = NewMap();
+        var full = Spawn<CraftingStation>(map, OvenFuel.OvenName, 5, 5);
+        var empty = Spawn<CraftingStation>(map, OvenFuel.OvenName, 9, 5);
+        var ada = Colonist(map, 8, 8);
+        Give(ada, "Wood", 10);
+        OvenFuel.RefuelWorker.Load(ada, full);
+        new OvenFuel.RefuelWorker().TryGetTaskFor(ada, out _); // both ovens queued, the full one at half
+        Give(ada, "Wood", 9);
+        OvenFuel.RefuelWorker.Load(ada, full);
+        Spawn<Item>(map, "AshFarm_Straw", 2, 2, 12);
+
+        Run(4000, () => { });
+
+        Assert.Equal(new[] { OvenFuel.Capacity, 9 }, new[] { OvenFuel.Fuel(full), OvenFuel.Fuel(empty) });
+    }
+
+    [Fact]
     public void TheRefuelQueueTakesAnOvenAtHalfAndLetsItGoOnlyWhenFull()
     {
         var map = NewMap();
