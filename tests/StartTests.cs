@@ -39,6 +39,21 @@ public class StartTests
     }
 
     [Fact]
+    public void ANewWorldStartsWithNoneOfTheLastWorldsLedgers()
+    {
+        var map = Colony.NewMap();
+        Colony.Spawn<Ascent.Entities.StorageContainer>(map, Compost.Name, 5, 5);
+        Colony.Colonist(map, 2, 2, "Ada");
+        Compost.DevScraps();
+        Starvation.DevSet(0.79);
+        Assert.NotEqual(("0", "{}"), (Compost.Save(), Starvation.Save()));
+
+        Colony.NewMap();
+
+        Assert.Equal(("0", "{}"), (Compost.Save(), Starvation.Save()));
+    }
+
+    [Fact]
     public void CapabilitiesReadBackByOwnerNameAndVersion()
     {
         foreach (var name in new[] { "crop-hardiness", "values", "trade-stock", "heat-sources", "doses" })

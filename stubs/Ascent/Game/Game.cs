@@ -73,8 +73,16 @@ public static partial class Game
                 else Log($"{holder.Name}.{f.Name}: no such dec");
     }
 
-    /// <summary>A new world, closing the one before.</summary>
+    /// <summary>A new world, closing the one before. Not loaded from a save, so each mod reads no entries.</summary>
     public static World NewWorld()
+    {
+        var w = OpenWorld();
+        SaveManager.ReadNoEntries();
+        return w;
+    }
+
+    /// <summary>An empty world in place of the one before: a new one's, or a save's before it is rebuilt.</summary>
+    internal static World OpenWorld()
     {
         CloseWorld();
         return World.Active = new World();

@@ -85,7 +85,7 @@ public static partial class SaveManager
     public static void Load(string path)
     {
         var file = JsonSerializer.Deserialize<File_>(File.ReadAllText(path)) ?? new File_();
-        var w = Game.NewWorld();
+        var w = Game.OpenWorld();
         w.Time.CurrentTime = TimeSpan.FromMinutes(file.Minutes);
         w.Time.TimeScale = file.TimeScale;
         var maps = new List<Map>();
@@ -110,6 +110,9 @@ public static partial class SaveManager
         w.ActiveMap = file.Active >= 0 && file.Active < maps.Count ? maps[file.Active] : w.HomeMap;
         ReadModData?.Invoke(file.Mods);
     }
+
+    /// <summary>A world that no save holds: each mod reads its entries as missing.</summary>
+    internal static void ReadNoEntries() => ReadModData?.Invoke(new Dictionary<string, ModEntry>());
 
     private static Entity Make(EntityRow row)
     {
