@@ -16,11 +16,11 @@ public static partial class Commands
     /// <summary>grown X Z [G]: sets the growth of the plant on a tile (1 = grown).</summary>
     private static void Grown(string[] a) => ((Plant)EntityAt(a[0], a[1])).Growth = a.Length > 2 ? (float)D(a[2]) : 1f;
 
-    /// <summary>plants: each plant on the map, its growth and fruit.</summary>
+    /// <summary>plants: each plant on the map, its growth and fruit (a fruit carrier's: its fruit growth).</summary>
     private static void Plants(string[] a)
     {
         foreach (var p in Here.GetSpawnedEntities<Plant>())
-            Console.WriteLine($"  {p.Dec.DecName} at {p.PositionWorld.ToMapSpace()}: growth {p.Growth:0.0000}, fruit {(FruitNode(p) == null ? "none" : "shown")}");
+            Console.WriteLine($"  {p.Dec.DecName} at {p.PositionWorld.ToMapSpace()}: growth {p.Growth:0.0000}, fruit {(p.TryGetComponent(out FruitCarrierComp f) ? $"growth {f.FruitGrowth:0.0000}" : FruitNode(p) == null ? "none" : "shown")}");
     }
 
     /// <summary>zoneinfo X Z: the readout of the grow zone over a tile.</summary>
