@@ -142,6 +142,19 @@ public class CropTests
     }
 
     [Fact]
+    public void TheGamesPricklyPearFruitsBySunlightNotUnderARoof()
+    {
+        var map = NewMap(hour: 0);
+        var open = Spawn<Plant>(map, "PricklyPear", 1, 1, 1f);
+        var roofed = Spawn<Plant>(map, "PricklyPear", 3, 1, 1f);
+        Roof(map, 3, 1);
+        Game.RunHours(24);
+        // Four days to fruit: a whole day's sun is a quarter, a roof nothing.
+        Assert.Equal(new[] { 0.25f, 0f }, new[] { open, roofed }.Select(p => MathF.Round(p.Components.OfType<FruitCarrierComp>().Single().FruitGrowth, 2)));
+        Assert.Contains("Under a roof: no sunlight, not growing (needs a grow lamp)", Lines(b => roofed.MakeInfoReadout(b)));
+    }
+
+    [Fact]
     public void ARipePlantShowsItsFruitThenLosesIt()
     {
         var map = NewMap();
