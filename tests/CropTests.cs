@@ -142,6 +142,17 @@ public class CropTests
     }
 
     [Fact]
+    public void AshgrassOnSandGrowsItsLastQuarterInADay()
+    {
+        var map = NewMap(hour: 0);
+        Ground(map, "Sand", 1, 1);
+        var sand = Spawn<Plant>(map, "AshFarm_AshgrassPlant", 1, 1, 0.75f);
+        Game.RunHours(24);
+        // Four days to grow, whatever the soil: a day's steps on sand are not rounded away.
+        Assert.Equal(1f, sand.Growth, 0.01f);
+    }
+
+    [Fact]
     public void TheGamesPricklyPearFruitsBySunlightNotUnderARoof()
     {
         var map = NewMap(hour: 0);

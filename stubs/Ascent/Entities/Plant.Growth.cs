@@ -5,14 +5,19 @@ namespace Ascent.Entities;
 
 public partial class Plant
 {
-    /// <summary>Entity.Update first; then a growing plant gains time passed / DaysToGrow x SoilFertility,
-    /// and a grown plant with a fruit carrier grows its fruit the same way over DaysToFruit.</summary>
+    /// <summary>Game minutes a plant gathers between two steps of growth, so each step stays far above a float's resolution.</summary>
+    private const double GrowEveryMinutes = 1;
+    private double sinceGrown;
+
+    /// <summary>Entity.Update first; then, once a game minute, a growing plant gains the time gathered / DaysToGrow
+    /// x SoilFertility, and a grown plant with a fruit carrier grows its fruit the same way over DaysToFruit.</summary>
     public override void Update(double deltaTime)
     {
         base.Update(deltaTime);
         var dec = PlantDec;
-        if (dec == null || !IsSpawned) return;
-        float days = (float)(deltaTime / (60 * 24)) * SoilFertility;
+        if (dec == null || !IsSpawned || (sinceGrown += deltaTime) < GrowEveryMinutes) return;
+        float days = (float)(sinceGrown / (60 * 24)) * SoilFertility;
+        sinceGrown = 0;
         if (growth < 1f)
         {
             if (dec.DaysToGrow > 0) Growth = Math.Min(1f, growth + days / dec.DaysToGrow);
