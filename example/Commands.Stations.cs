@@ -39,7 +39,7 @@ public static partial class Commands
             Console.WriteLine($"    {b.Name}: shown {b.Visible}, tint {(b.MaterialOverride as StandardMaterial3D)?.AlbedoColor}");
     }
 
-    /// <summary>watch COLONIST FRAMES: runs frames, printing the colonist's task, clip, tool and hand whenever they change.</summary>
+    /// <summary>watch COLONIST FRAMES: runs frames, printing the colonist's task, clip, tool and what its rig holds whenever they change.</summary>
     private static void Watch(string[] a)
     {
         var who = Colonist(a[0]);
@@ -48,7 +48,7 @@ public static partial class Commands
         {
             Game.Frame();
             var task = who.ActiveTask;
-            var hand = (who.Renderer as RigRenderer)?.Node?.GetCurrentAttachments().HauledItem;
+            var hand = (who.Renderer as RigRenderer)?.Node?.Attachments.HauledItem;
             var line = $"{task?.GetType().Name ?? "idle"}, clip {task?.CurrentAnimation?.DecName ?? "-"}, tool {task?.HeldTool?.DecName ?? "-"}, hand {hand?.Dec?.DecName ?? "-"}";
             if (line != last) Console.WriteLine($"  frame {f}: {line} (progress {task?.CurrentAnimationProgress ?? 0:0.00}) at {who.PositionWorld.ToMapSpace()}");
             last = line;

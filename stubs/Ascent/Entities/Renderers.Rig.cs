@@ -31,13 +31,14 @@ public partial class RigRenderer
 
     public override void OnMove() => Place(RenderNode);
 
-    /// <summary>Each frame the tree is told what the agent does: its toil's action, its walk, its posture.</summary>
+    /// <summary>Each frame the node asks what the hands hold, and the tree is told what the agent does: its toil's action, its walk, its posture.</summary>
     public override void OnUpdate()
     {
         if (RenderNode?.AnimTree == null || Owner is not Agent a) return;
         var step = a.PositionWorld - RenderNode.Position;
         OnMove();
         var task = a.ActiveTask;
+        RenderNode.Attachments = RenderNode.GetCurrentAttachments();
         var state = new AnimStateData
         {
             ActionType = task?.CurrentAnimation,
@@ -48,7 +49,7 @@ public partial class RigRenderer
             AimTime = a.Posture.IsAiming ? 1f : 0f,
             IsDowned = a.Health?.IsDowned == true,
             IsDead = a.Health?.IsDead == true,
-            IsHauling = a.Haul.HauledItem != null,
+            IsHauling = RenderNode.Attachments.HauledItem != null,
         };
         RenderNode.AnimTree.UpdateParams(ref state);
     }

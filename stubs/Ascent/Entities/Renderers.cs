@@ -150,6 +150,8 @@ public partial class RigNode : Node3D
     public Skeleton3D Skeleton;
     public AgentAnimationTree AnimTree;
     public Agent TrackedAgent;
+    /// <summary>What the hands hold, as the last frame took it from GetCurrentAttachments.</summary>
+    public AttachmentData Attachments;
 
     public AttachmentData GetCurrentAttachments() => new() { HauledItem = TrackedAgent?.Haul.HauledItem };
 }
