@@ -234,15 +234,20 @@ public class StationsTests
         {
             frame++;
             var task = ada.ActiveTask;
-            var hand = rig.GetCurrentAttachments().HauledItem;
             if (task?.CurrentAnimation?.DecName == "AshFarm_ElectricMill_Load")
             {
                 loading++;
                 loaded = frame;
-                inHandsBefore |= hand != null && task.CurrentAnimationProgress < 0.44f;
-                inHandsAfter |= hand != null && task.CurrentAnimationProgress >= 0.45f;
             }
             else if (loaded > 0 && ground == 0) clipWhileGrinding |= task?.CurrentAnimation != null;
+            // The hands and the clip as the rig drew them this frame.
+            var hand = rig.Attachments.HauledItem;
+            var drawn = rig.AnimTree.CurrentState;
+            if (drawn.ActionType?.DecName == "AshFarm_ElectricMill_Load")
+            {
+                inHandsBefore |= hand != null && drawn.ActionTime < 0.44f;
+                inHandsAfter |= hand != null && drawn.ActionTime >= 0.45f;
+            }
             if (ground == 0 && Lying(map, "AshFarm_Flour") > 0) ground = frame;
         });
 
