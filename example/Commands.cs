@@ -22,7 +22,7 @@ public static partial class Commands
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var command = typeof(Commands).GetMethod(words[0], BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.IgnoreCase, null, new[] { typeof(string[]) }, null)
             ?? throw new ArgumentException("no command " + words[0]);
-        command.Invoke(null, new object[] { words.Skip(1).ToArray() });
+        command.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { words.Skip(1).ToArray() }, null);
     }
 
     private static Map Here => World.Active?.ActiveMap ?? throw new InvalidOperationException("no map: make one first");
