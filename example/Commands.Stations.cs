@@ -11,12 +11,14 @@ namespace Example;
 
 public static partial class Commands
 {
-    /// <summary>bill X Z ITEM [N]: N bills for ITEM at the station on a tile.</summary>
+    /// <summary>bill X Z ITEM [N]: N bills for ITEM at the station on a tile, if its dec lists ITEM in Craftables.</summary>
     private static void Bill(string[] a)
     {
         var station = Here.GetSpawnedEntities<CraftingStation>().FirstOrDefault(s => s.PositionWorld.ToMapSpace() == new Vector3I(I(a[0]), 0, I(a[1])))
             ?? throw new ArgumentException($"no station at {a[0]} {a[1]}");
-        for (int i = a.Length > 3 ? I(a[3]) : 1; i > 0; i--) station.Bills.Add(new CraftingBill(station, DecOf<ItemDec>(a[2])));
+        var item = DecOf<ItemDec>(a[2]);
+        if (!station.CraftingStationDec.Craftables.Contains(item)) throw new ArgumentException($"the {station.Label} does not make {a[2]}");
+        for (int i = a.Length > 3 ? I(a[3]) : 1; i > 0; i--) station.Bills.Add(new CraftingBill(station, item));
         Console.WriteLine($"  {station.Bills.Count} bills at the {station.Label}");
     }
 
