@@ -39,6 +39,9 @@ public static partial class Commands
             for (int k = Math.Min(z, z2); k <= Math.Max(z, z2); k++) yield return new Vector3I(i, 0, k);
     }
 
+    /// <summary>A type of the mod as the game loaded it from build/Mods (the example does not reference it).</summary>
+    private static Type ModType(string name) => AppDomain.CurrentDomain.GetAssemblies().First(x => x.GetName().Name == "AshFarming").GetType(name, true);
+
     private static Human Colonist(string name) => Here.GetSpawnedEntities<Human>()
         .FirstOrDefault(h => h.Name.FullName == name || h.Name.ShortName == name) ?? throw new ArgumentException("no colonist " + name);
 
@@ -128,6 +131,29 @@ public static partial class Commands
         Console.WriteLine($"  {e.Dec?.DecName}:");
         foreach (var label in panel.GetChildren().OfType<Label>()) Console.WriteLine("    " + label.Text);
         panel.Free();
+    }
+
+    /// <summary>loader ROUTE: another loader starts the mod, handing itself over as a dictionary to FarmingMod.StartFromLoader.</summary>
+    private static void Loader(string[] a) => ModType("AshFarming.FarmingMod").GetMethod("StartFromLoader")
+        .Invoke(null, new object[] { new Dictionary<string, object> { ["ModId"] = "renrimex.farming", ["Route"] = Rest(a, 0) } });
+
+    /// <summary>capability OWNER NAME VERSION: another mod reads a published capability through the kit's Shared.TryRead and prints its entries.</summary>
+    private static void Capability(string[] a)
+    {
+        var args = new object[] { a[0], a[1], I(a[2]), null };
+        if (!(bool)ModType("RenriMex.NativeKit.Shared").GetMethod("TryRead").MakeGenericMethod(typeof(Dictionary<string, object>)).Invoke(null, args))
+        {
+            Console.WriteLine("  not found");
+            return;
+        }
+        var entries = (Dictionary<string, object>)args[3];
+        string Show(object v) => v is System.Collections.IEnumerable e and not string ? string.Join(", ", e.Cast<object>().Select(Show))
+            : v is Func<double> f ? Show(f()) : Convert.ToString(v, CultureInfo.InvariantCulture);
+        foreach (var (key, value) in entries)
+            if (value is Func<object, string, double[]> doses)
+                foreach (var h in Here.GetSpawnedEntities<Human>())
+                    foreach (var kind in (string[])entries["Kinds"]) Console.WriteLine($"    {key} {h.ShortNameOrLabel} {kind} = {doses(h, kind).Length}");
+            else Console.WriteLine($"    {key} = {Show(value)}");
     }
 
     /// <summary>save FILE / load FILE / close: the world to a file, back from it, and back to the menu.</summary>
