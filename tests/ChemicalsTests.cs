@@ -157,6 +157,16 @@ public class ChemicalsTests
     }
 
     [Fact]
+    public void PushingMoodsLowStacksFourCrashesOverADrinksGoodMood()
+    {
+        NewColony();
+        var bo = Colonist("Bo Chem", 2, 2);
+        bo.Mood.AddTimedMoodEffect(Dec.Database<MoodEffectDec>.Get("AshFarm_DrankSpirit"), 6f);
+        Chemicals.DevLowMood();
+        Assert.Equal(0f, bo.Mood.CurrentMood);
+    }
+
+    [Fact]
     public void ASaveAndALoadKeepTheDosesTheDrunkAndTheBurn()
     {
         NewColony();
