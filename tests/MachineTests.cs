@@ -25,6 +25,13 @@ public class MachineTests
         ((System.Collections.Generic.List<PoweredComp>)typeof(ElectricGrid).GetField("consumers", BindingFlags.Instance | BindingFlags.NonPublic)
             .GetValue(map.ElectricGrid)).Contains(e.Components.OfType<PoweredComp>().Single());
 
+    static string[] Lines(Entity e)
+    {
+        var panel = new BoxContainer();
+        e.MakeInfoReadout(panel);
+        return panel.GetChildren().OfType<Label>().Select(l => l.Text).ToArray();
+    }
+
     static float Glow(Node node, string child) => ((StandardMaterial3D)node.GetNodeOrNull<MeshInstance3D>(child).MaterialOverride).EmissionEnergyMultiplier;
 
     [Fact]
@@ -43,7 +50,7 @@ public class MachineTests
         var dusk = GameFixture.LogOf(() => Game.RunHours(1.5));
         Assert.Contains("grow lamp: sunset, the lamps are off for the night", dusk);
         Assert.False(OnGrid(map, lamp));
-        Assert.False(GrowLamp.Lit(map, new Vector3I(5, 0, 5)));
+        Assert.True(GrowLamp.Lit(map, new Vector3I(5, 0, 5)));
         Assert.Equal(0f, map.Lighting.GetLightDataAt(new Vector3I(5, 0, 5)));
         Assert.Equal(0f, Glow(NodeOf(lamp), "Tubes"));
 
@@ -57,6 +64,21 @@ public class MachineTests
         Game.RunFrames(10);
         Assert.False(GrowLamp.Lit(map, new Vector3I(5, 0, 5)));
         Assert.Equal(0f, Glow(NodeOf(lamp), "Tubes"));
+    }
+
+    [Fact]
+    public void ARoofedCropReadsItsGrowLampsNightAndGrowsAgainFromDawn()
+    {
+        var map = NewMap(hour: 17);
+        Spawn<StaticEntity>(map, GrowLamp.LampName, 3, 3);
+        var wheat = Spawn<Plant>(map, "AshFarm_WheatPlant", 5, 5);
+        map.GetTileAt(new Vector3I(5, 1, 5)).SetTerrain(Dec.Database<TerrainDec>.Get("Rockcrete"));
+        World.Active.Time.TimeScale = 60;
+        Game.RunHours(8);
+        Assert.Contains("Under a roof: the grow lamp is off for the night, growing again from dawn", Lines(wheat));
+        float night = wheat.Growth;
+        Game.RunHours(6);
+        Assert.True(wheat.Growth > night);
     }
 
     [Fact]

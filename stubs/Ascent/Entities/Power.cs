@@ -17,8 +17,8 @@ public partial class PoweredComp : Component
 {
     public PoweredComp(IComponentProps props, Entity entity) : base(props, entity) { }
 
-    /// <summary>On its map's grid while the grid is fed.</summary>
-    public bool HasPower => Entity?.Map?.ElectricGrid.Feeds(this) == true;
+    /// <summary>What the grid gave it when it last balanced; kept while it is off the grid.</summary>
+    public bool HasPower { get; internal set; }
     public int Consumption => (Props as PoweredProps)?.Consumption ?? 0;
 }
 

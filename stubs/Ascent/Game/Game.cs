@@ -113,8 +113,8 @@ public static partial class Game
     }
 
     /// <summary>
-    /// One frame: the clock moves, queued spawns and destroys land, every spawned entity updates (with
-    /// engine seconds times the game speed), then the engine runs its frame (ProcessFrame, tweens, frees).
+    /// One frame: the clock moves, queued spawns and destroys land, each map's grid balances, every spawned entity
+    /// updates (with engine seconds times the game speed), then the engine runs its frame (ProcessFrame, tweens, frees).
     /// </summary>
     public static void Frame(double delta = FrameSeconds)
     {
@@ -125,8 +125,11 @@ public static partial class Game
             EntitySpawner.ProcessQueues();
             double dt = delta * w.Time.TimeScale;
             foreach (var map in w.Maps)
+            {
+                map.ElectricGrid.Balance(map);
                 foreach (var e in map.GetSpawnedEntities<Entity>())
                     if (e.IsSpawned) e.Update(dt);
+            }
         }
         Tree.RunFrame(delta);
     }

@@ -93,9 +93,13 @@ public partial class ElectricGrid
 
     public void UnregisterConsumer(PoweredComp consumer) => consumers.Remove(consumer);
 
-    /// <summary>Whether the map's generators feed the grid (the player's power switch).</summary>
+    /// <summary>Whether the map's supply other than its generators feeds the grid (the player's power switch).</summary>
     public bool Supply = true;
 
-    /// <summary>A consumer on the grid has power while the grid is fed; one off it has none.</summary>
-    public bool Feeds(PoweredComp consumer) => Supply && consumers.Contains(consumer);
+    /// <summary>Each frame: the consumers on the grid have power while the switch is on or the map's generators' output covers their draw.</summary>
+    internal void Balance(Map map)
+    {
+        bool fed = Supply || map.GetSpawnedEntities<SolarPowerGenerator>().Sum(g => g.GetOutput()) >= Consumption;
+        foreach (var c in consumers) c.HasPower = fed;
+    }
 }
