@@ -82,6 +82,28 @@ public class MachineTests
     }
 
     [Fact]
+    public void AGridOfSolarPanelsAloneRunsTheBayByTheSun()
+    {
+        var map = NewMap();
+        map.ElectricGrid.Supply = false;
+        var panel = Spawn<SolarPowerGenerator>(map, "SolarPanel", 2, 2);
+        Spawn<StaticEntity>(map, HydroponicsBay.Name, 6, 6);
+        var wheat = Spawn<Plant>(map, "AshFarm_WheatPlant", 6, 6);
+        Game.RunFrames(60);
+        Assert.Contains(HydroponicsBay.Describe(), l => l.Contains(": powered"));
+        Assert.True(wheat.Growth > 0);
+        Assert.EndsWith("output 400 W", Lines(panel).Last());
+
+        World.Active.Time.CurrentTime = TimeSpan.FromHours(25);
+        Game.RunFrames(2);
+        float night = wheat.Growth;
+        Game.RunFrames(60);
+        Assert.Contains(HydroponicsBay.Describe(), l => l.Contains(": NO POWER"));
+        Assert.Equal(night, wheat.Growth);
+        Assert.EndsWith("output 0 W", Lines(panel).Last());
+    }
+
+    [Fact]
     public void AReachIsDrawnWhileItsMachineIsPlacedOrSelected()
     {
         var map = NewMap();

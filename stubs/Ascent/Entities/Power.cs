@@ -32,6 +32,13 @@ public partial class SolarPowerGenerator : StaticEntity
 
     /// <summary>Watts produced now.</summary>
     public int GetOutput() => Dec is PowerGeneratorDec d ? Mathf.RoundToInt(d.Output * LightLevel) : 0;
+
+    /// <summary>Its components' lines, then its light level and output.</summary>
+    public override void MakeInfoReadout(Control parent)
+    {
+        base.MakeInfoReadout(parent);
+        Ascent.UI.WidgetMaker.MakeText("Power", $"Light {LightLevel:P0}, output {GetOutput()} W", parent);
+    }
 }
 
 public partial class LightEmitterProps : IComponentProps
