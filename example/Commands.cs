@@ -98,7 +98,7 @@ public static partial class Commands
         Console.WriteLine($"  a {a[0]} zone of {n} tiles");
     }
 
-    /// <summary>power on|off: the map's generators feed the grid or not.</summary>
+    /// <summary>power on|off: the map's supply besides its solar panels feeds the grid or not.</summary>
     private static void Power(string[] a) => Here.ElectricGrid.Supply = a[0] == "on";
 
     /// <summary>frames N; hours H (game hours); seconds S (real seconds, at the engine's pace).</summary>
