@@ -485,7 +485,7 @@ namespace AshFarming
                 if (Flat(who.PositionWorld, u.Stack.PositionWorld) <= 1.6f)
                 {
                     u.Began = _own;
-                    if (DevFilm) DevCamera();
+                    if (DevFilm) DevCamera(who);
                     u.Move = new TaskIdle(who, who.PositionWorld.ToMapSpace()) { WaitTime = new FloatRange(600, 600) };
                     who.Tasks.Enqueue(u.Move, true);
                     return true;
@@ -983,15 +983,18 @@ namespace AshFarming
         {
             Map map = World.Active?.ActiveMap;
             Human who = map?.GetSpawnedEntities<Human>().FirstOrDefault(h => h.Faction == FactionDecOf.Player);
-            Item stack = map?.GetSpawnedEntities<Item>().Where(i => i.Dec?.DecName == Kinds[kind].Item)
+            Item stack = who == null ? null : map.GetSpawnedEntities<Item>().Where(i => i.Dec?.DecName == Kinds[kind].Item)
                 .OrderBy(i => i.PositionWorld.DistanceSquaredTo(who.PositionWorld)).FirstOrDefault();
             if (who == null || stack == null) { FarmingMod.Log($"chemicals: nobody, or no {kind} on the map"); return; }
             Start(who, stack, order: true);
         }
 
-        internal static void DevCamera()
+        internal static void DevCamera() => DevCamera(null);
+
+        /// <summary>The camera on a colonist: the first colonist when none is given.</summary>
+        internal static void DevCamera(Human me)
         {
-            Human me = World.Active?.ActiveMap?.GetSpawnedEntities<Human>().FirstOrDefault(h => h.Faction == FactionDecOf.Player);
+            me ??= World.Active?.ActiveMap?.GetSpawnedEntities<Human>().FirstOrDefault(h => h.Faction == FactionDecOf.Player);
             if (me == null) return;
             float face = Mathf.RadToDeg(me.Rotation.Y) + 25f;
             CameraManager.OverridePositionAndRotation(me.PositionWorld + new Vector3(0, 1.0f, 0), new Vector3(0, face, 0), 0.1f, true);

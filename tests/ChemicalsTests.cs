@@ -167,6 +167,31 @@ public class ChemicalsTests
     }
 
     [Fact]
+    public void ADeveloperUseWithNoColonistSaysSo()
+    {
+        NewColony();
+        Stack("AshFarm_SorghumSpirit", 1, 2, 2);
+        Assert.Contains("chemicals: nobody, or no spirit on the map", GameFixture.LogOf(() => Chemicals.DevUse("spirit")));
+    }
+
+    [Fact]
+    public void TheFilmingCameraGoesToTheColonistWhoseUseItIs()
+    {
+        NewColony();
+        Colonist("Ada Film", 2, 2);
+        var bo = Colonist("Bo Film", 4, 2);
+        var spirit = Stack("AshFarm_SorghumSpirit", 1, 5, 2);
+        Chemicals.DevFilm = true;
+        try
+        {
+            var log = GameFixture.LogOf(() => { Order(bo, spirit, "Drink Ashshine"); RunUntil(() => Doses(bo, "spirit").Length > 0, 5); });
+            Assert.Contains("chemicals: camera on Bo Film", log);
+            Assert.DoesNotContain("camera on Ada Film", log);
+        }
+        finally { Chemicals.DevFilm = false; }
+    }
+
+    [Fact]
     public void ASaveAndALoadKeepTheDosesTheDrunkAndTheBurn()
     {
         NewColony();
