@@ -28,7 +28,7 @@ public static partial class Commands
     {
         var h = Colonist(a[0]);
         var s = ((h.Renderer as RigRenderer)?.Node)?.AnimTree?.CurrentState ?? default;
-        var effects = string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} {string.Join(" + ", e.Value.Select(h => h.ToString("0.#", CultureInfo.InvariantCulture)))} h"));
+        var effects = string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} {string.Join(" + ", e.Value.Select(left => left.ToString("0.#", CultureInfo.InvariantCulture)))} h"));
         Console.WriteLine(FormattableString.Invariant($"  {h.ShortNameOrLabel}: mood {h.Mood.CurrentMood:0.00} ({effects}); sleep {h.Needs.GetNormalizedValue(NeedDecOf.Sleep):0.000}; pose {s.ActionType?.DecName ?? "-"} {s.ActionTime:0.00}; task {h.ActiveTask?.GetType().Name ?? "-"}; tool {h.ActiveTask?.HeldTool?.DecName ?? "-"}"));
     }
 

@@ -31,6 +31,14 @@ internal static class Colony
     /// <summary>How many of an item lie on the map.</summary>
     internal static int Lying(Map map, string dec) => map.GetSpawnedEntities<Item>().Where(i => i.Dec.DecName == dec).Sum(i => i.StackCount);
 
+    /// <summary>The lines a readout writes into a panel.</summary>
+    internal static string[] Lines(Action<BoxContainer> fill)
+    {
+        var panel = new BoxContainer();
+        fill(panel);
+        return panel.GetChildren().OfType<Label>().Select(l => l.Text).ToArray();
+    }
+
     internal static Human Colonist(Map map, int x, int z, string name = null)
     {
         var h = (Human)Dec.Database<EntityDec>.Get("Human").MakeEntity();

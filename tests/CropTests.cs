@@ -9,6 +9,8 @@ using Ascent.Worlds;
 using Godot;
 using Xunit;
 
+using static AshFarming.Tests.Colony;
+
 namespace AshFarming.Tests;
 
 [Collection("game")]
@@ -41,13 +43,6 @@ public class CropTests
         foreach (var (x, z) in tiles) zone.TryAddTile(map.GetTileAt(new Vector3I(x, 0, z)));
         map.Zones.Add(zone);
         return zone;
-    }
-
-    static string[] Lines(Action<BoxContainer> fill)
-    {
-        var panel = new BoxContainer();
-        fill(panel);
-        return panel.GetChildren().OfType<Label>().Select(l => l.Text).ToArray();
     }
 
     [Fact]

@@ -25,13 +25,6 @@ public class MachineTests
         ((System.Collections.Generic.List<PoweredComp>)typeof(ElectricGrid).GetField("consumers", BindingFlags.Instance | BindingFlags.NonPublic)
             .GetValue(map.ElectricGrid)).Contains(e.Components.OfType<PoweredComp>().Single());
 
-    static string[] Lines(Entity e)
-    {
-        var panel = new BoxContainer();
-        e.MakeInfoReadout(panel);
-        return panel.GetChildren().OfType<Label>().Select(l => l.Text).ToArray();
-    }
-
     static float Glow(Node node, string child) => ((StandardMaterial3D)node.GetNodeOrNull<MeshInstance3D>(child).MaterialOverride).EmissionEnergyMultiplier;
 
     [Fact]
@@ -75,7 +68,7 @@ public class MachineTests
         map.GetTileAt(new Vector3I(5, 1, 5)).SetTerrain(Dec.Database<TerrainDec>.Get("Rockcrete"));
         World.Active.Time.TimeScale = 60;
         Game.RunHours(8);
-        Assert.Contains("Under a roof: the grow lamp is off for the night, growing again from dawn", Lines(wheat));
+        Assert.Contains("Under a roof: the grow lamp is off for the night, growing again from dawn", Lines(wheat.MakeInfoReadout));
         float night = wheat.Growth;
         Game.RunHours(6);
         Assert.True(wheat.Growth > night);
@@ -92,7 +85,7 @@ public class MachineTests
         Game.RunFrames(60);
         Assert.Contains(HydroponicsBay.Describe(), l => l.Contains(": powered"));
         Assert.True(wheat.Growth > 0);
-        Assert.EndsWith("output 400 W", Lines(panel).Last());
+        Assert.EndsWith("output 400 W", Lines(panel.MakeInfoReadout).Last());
 
         World.Active.Time.CurrentTime = TimeSpan.FromHours(25);
         Game.RunFrames(2);
@@ -100,7 +93,7 @@ public class MachineTests
         Game.RunFrames(60);
         Assert.Contains(HydroponicsBay.Describe(), l => l.Contains(": NO POWER"));
         Assert.Equal(night, wheat.Growth);
-        Assert.EndsWith("output 0 W", Lines(panel).Last());
+        Assert.EndsWith("output 0 W", Lines(panel.MakeInfoReadout).Last());
     }
 
     [Fact]
