@@ -220,7 +220,8 @@ internal static class Fruit
         if (!rebuilt && remembered.Value == ripe) return;
         remembered.Value = ripe;
         var existing = node.GetNodeOrNull<MeshInstance3D>(VisualName);
-        if (!ripe) { existing?.Free(); return; }
+        // The fruit leaves the culling items before it is freed, so culling never touches it.
+        if (!ripe) { if (existing != null) { culling.Remove(existing); existing.Free(); } return; }
         if (existing == null)
         {
             var fruit = new MeshInstance3D { Name = VisualName };

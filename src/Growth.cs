@@ -212,7 +212,8 @@ namespace AshFarming
                 case Light.Lamp:
                     return GrowLamp.FactorNow();
                 case Light.Bay:
-                    return 1;
+                    // an unpowered bay's bulbs are dark: the crop stalls, as its light line says
+                    return e.DarkLamp ? 0 : 1;
                 default:
                     return 1;
             }

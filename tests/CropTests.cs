@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Ascent;
 using Ascent.AI;
 using Ascent.Entities;
@@ -170,6 +171,10 @@ public class CropTests
         tomato.Growth = 0.5f;
         Game.RunFrames(1);
         Assert.Null(node.GetNodeOrNull<MeshInstance3D>("FruitVisual"));
+        // The freed fruit leaves the renderer's culling items with it.
+        var culling = (System.Collections.Generic.List<VisualInstance3D>)typeof(PlantRenderer)
+            .GetField("CullingItems", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tomato.Renderer);
+        Assert.All(culling, c => Assert.True(GodotObject.IsInstanceValid(c)));
         tomato.Growth = 1f;
         Game.RunFrames(1);
         Assert.NotNull(node.GetNodeOrNull<MeshInstance3D>("FruitVisual"));
