@@ -378,7 +378,8 @@ namespace AshFarming
             string kind = KindOf(stack);
             if (who == null || kind == null || stack.IsDestroyed) return null;
             // Starting a use replaces any use this colonist already had, with no dose and no item
-            // spent.
+            // spent; its smoke effects are freed with it.
+            _uses.FindAll(u => u.Who == who).ForEach(SmokeOff);
             _uses.RemoveAll(u => u.Who == who);          // one use at a time, the newest order wins
             // Asked needs both a direct order and asked left true. Only Asked uses survive a
             // draft.

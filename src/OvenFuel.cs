@@ -313,6 +313,7 @@ internal static class OvenFuel
                                        .OrderBy(Fuel))
                 {
                     var ask = Capacity - Fuel(o) - incoming;
+                    incoming = Math.Max(0, -ask); // what this oven does not take is left for the next
                     if (ask <= 0) continue; // fuel on the way already covers what this oven needs
                     // the closest reachable fuel of any kind
                     var item = EntitySelector.Closest(EntitySelector.GetSpawnedOrStoredItems(i =>

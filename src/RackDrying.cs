@@ -307,7 +307,7 @@ internal static class RackDrying
         foreach (Vector3 tile in points)
         {
             // The 0.01 margin keeps tiles level with the nearest one despite float rounding.
-            if (Flat(tile - points[0]).Dot(Flat(toward)) < 0.01f)
+            if (Math.Abs(Flat(tile - points[0]).Dot(Flat(toward))) < 0.01f)
                 stands.Add((tile + toward, tile));
         }
 
