@@ -20,11 +20,11 @@ public static partial class Commands
             : new MouseModePlaceFurniture(new BuildSiteFurnitureSpawner(DecOf<EntityDec>(a[0]), new Vector3(I(a[1]), 0, I(a[2]))));
     }
 
-    /// <summary>parts X Z [DEC]: the pieces of an entity's render node, with glow and light.</summary>
+    /// <summary>parts X Z [DEC]: the pieces of an entity's render node (a colonist's rig too), with glow and light.</summary>
     private static void Parts(string[] a)
     {
         var e = EntityAt(a[0], a[1], a.Length > 2 ? a[2] : null);
-        var node = (e.Renderer as MeshRenderer)?.Node
+        var node = (e.Renderer as MeshRenderer)?.Node ?? (Node3D)(e.Renderer as RigRenderer)?.Node
             ?? throw new ArgumentException("no render node");
         Console.WriteLine($"  {e.Dec?.DecName} node at {node.Position}");
         foreach (var c in node.GetChildren())
