@@ -77,7 +77,7 @@ public class FoodTests
         var potato = Spawn<Item>("Potato", 3, 3);
         Game.RunHours(24);
         Assert.True(F(berries).Last >= 23);
-        Assert.Equal(1 - F(berries).Last / (4 * 24), F(berries).Value, 6);
+        Assert.Equal(1 - F(berries).Last / (4 * 24), F(berries).Value, 1e-9);
         var panel = new BoxContainer();
         berries.MakeInfoReadout(panel);
         Assert.Equal("Fresh: about 3 days left", panel.GetChildren().OfType<Label>().Single(l => l.Name == "Freshness").Text);
@@ -90,7 +90,8 @@ public class FoodTests
 
         double before = F(potato).Value;
         Assert.Contains("spoilage: aged 1 stacks by a day", GameFixture.LogOf(() => Menu.Developer.Click("Age all food by a day")));
-        Assert.Equal(before - 1.0 / 20, F(potato).Value, 2);
+        // The sweep also ages the time since the last one, at most an hour.
+        Assert.Equal(before - 1.0 / 20, F(potato).Value, 1.0 / (20 * 24));
     }
 
     [Fact]
@@ -137,8 +138,8 @@ public class FoodTests
         freezer.TryStore(cold);
         pantry.TryStore(kept);
         Game.RunHours(48);
-        Assert.Equal(1 - F(ground).Last / (20 * 24), F(ground).Value, 6);
-        Assert.Equal(1 - 0.1 * F(cold).Last / (20 * 24), F(cold).Value, 6);
+        Assert.Equal(1 - F(ground).Last / (20 * 24), F(ground).Value, 1e-9);
+        Assert.Equal(1 - 0.1 * F(cold).Last / (20 * 24), F(cold).Value, 1e-9);
         Assert.Equal(1.0, F(kept).Value);
         Assert.Equal((0.1, "freezer"), Spoilage.Rate(cold));
         Assert.Equal((0.0, "stasis"), Spoilage.Rate(kept));

@@ -56,7 +56,7 @@ public class StationMotionTests
         Real(.3, () =>
         {
             double cycle = ada.ActiveTask.CurrentAnimationProgress * .5; // the clip's ScaleFactor
-            Assert.Equal((cycle - Math.Floor(cycle)) * Mathf.Tau + Math.PI / 2, crank.Rotation.Y, 3);
+            Assert.Equal((cycle - Math.Floor(cycle)) * Mathf.Tau + Math.PI / 2, crank.Rotation.Y, 1e-5);
             turns.Add(crank.Rotation.Y);
         });
         Assert.True(turns.Count > 5);
