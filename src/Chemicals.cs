@@ -884,7 +884,7 @@ namespace AshFarming
                 {
                     // Drops doses older than KeepDays. If the clock is unavailable, everything is
                     // kept.
-                    var kept = kv.Value.Where(d => double.IsNaN(now) || now - d.At <= KeepDays * 24).Select(d => (object[])new object[] { d.Kind, d.At }).ToList();
+                    var kept = kv.Value.Where(d => double.IsNaN(now) || now - d.At <= KeepDays * 24).Select(d => new object[] { d.Kind, d.At }).ToList();
                     if (kept.Count > 0) blob.Doses[kv.Key] = kept;
                 }
                 foreach (var kv in _booze)

@@ -217,7 +217,7 @@ namespace AshFarming
             private static void Postfix(Entity __instance, Control parent)
             {
                 if (!Is(__instance)) return;
-                var bin = (StorageContainer)(Entity)__instance;
+                var bin = (StorageContainer)__instance;
                 WidgetMaker.MakeText("Compost Readout", () =>
                 {
                     int straw = StrawIn(bin);

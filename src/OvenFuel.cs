@@ -76,7 +76,7 @@ internal static class OvenFuel
     /// </summary>
     internal static void ReleaseWorld() { lock (Gate) Refilling.Clear(); }
 
-    internal static bool IsOven(Entity e) => e is CraftingStation c && ((Dec.Dec)c.Dec)?.DecName == OvenName;
+    internal static bool IsOven(Entity e) => e is CraftingStation c && c.Dec?.DecName == OvenName;
 
     // ---- per-world stock -------------------------------------------------------------
     private static string Key(Entity e)
@@ -254,7 +254,7 @@ internal static class OvenFuel
 
     /// the oven's interaction spot, where the hauler loads from.
     private static bool Spot(CraftingStation oven, out Vector3 spot)
-        => ((StaticEntity)oven).TryGetInteractionSpot(out spot);
+        => oven.TryGetInteractionSpot(out spot);
 
     internal sealed class RefuelWorker : TaskWorker
     {

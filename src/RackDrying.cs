@@ -288,7 +288,7 @@ internal static class RackDrying
 
         Vector3I[] cells = null;
         // A rack whose tiles cannot be read is treated as having none.
-        try { cells = ((Entity)rack).GetOccupiedTiles(); } catch { }
+        try { cells = rack.GetOccupiedTiles(); } catch { }
         var points = (cells ?? new Vector3I[0])
             .Select(t => new Vector3(t.X, spot.Y, t.Z))
             .OrderBy(t => Flat(t).DistanceSquaredTo(Flat(spot)))
@@ -297,7 +297,7 @@ internal static class RackDrying
         if (points.Count == 0)
         {
             // No tiles at all: face the rack from its interaction spot.
-            stands.Add((spot, ((Entity)rack).PositionWorld));
+            stands.Add((spot, rack.PositionWorld));
             return stands;
         }
 

@@ -25,7 +25,7 @@ internal static class Scarecrow
     const ulong ListMs = 2000;
 
     internal static bool Is(Entity e) =>
-        e is StaticEntity && e is not BuildSite && ((Dec.Dec)e.Dec)?.DecName == Name;
+        e is StaticEntity && e is not BuildSite && e.Dec?.DecName == Name;
 
     // Whether a plant at this tile is in reach of a scarecrow. The scarecrows of a map are
     // listed again at most every two seconds.

@@ -53,7 +53,7 @@ internal static class SoilConditioner
     }
 
     internal static bool Is(Entity e) =>
-        e is StaticEntity && e is not BuildSite && ((Dec.Dec)e.Dec)?.DecName == Name;
+        e is StaticEntity && e is not BuildSite && e.Dec?.DecName == Name;
 
     static bool HasPower(StaticEntity e) => e.TryGetComponent<PoweredComp>(out var p) && p.HasPower;
 
