@@ -224,9 +224,8 @@ internal static class Fruit
         if (!ripe) { if (existing != null) { culling.Remove(existing); existing.Free(); } return; }
         if (existing == null)
         {
-            var fruit = new MeshInstance3D { Name = VisualName };
-            fruit.MaterialOverride = pr.Material;
-            existing = fruit;
+            existing = new MeshInstance3D { Name = VisualName };
+            existing.MaterialOverride = pr.Material;
             node.AddChild(existing);
             // The fruit joins the renderer's culling items and gets its mask, so it is culled
             // together with the plant.

@@ -143,11 +143,10 @@ internal static class GrowLamp
     // the machine; shown only while the machine is placed or selected.
     private static void AddReach(MeshInstance3D node, Entity owner, string decName)
     {
-        ArrayMesh mesh = ReachMesh(decName);
         MeshInstance3D area = new()
         {
             Name = "AshFarmReach",
-            Mesh = mesh,
+            Mesh = ReachMesh(decName),
             Visible = false,
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             MaterialOverride = new StandardMaterial3D

@@ -346,8 +346,7 @@ internal static class RackDrying
             task.PriorityOrder = 60;
             task.AllowDrafted = false;
 
-            var cat = category;
-            if (cat.Tasks == null) cat.Tasks = new List<TaskDec>();
+            if (category.Tasks == null) category.Tasks = new List<TaskDec>();
             if (!category.Tasks.Contains(task)) category.Tasks.Insert(0, task);
 
             _task = task;

@@ -461,16 +461,14 @@ internal static class StationMotion
             FarmingMod.Log($"{dec.DecName}: the campfire VFX has no Fire/Sparks particles on this game build; the oven bakes without flames");
         var cm = PieceFor(dec, EmbersSuffix);
         StandardMaterial3D coals = null;
-        MeshInstance3D ce = null;
         if (cm is not null)
         {
             var c = new MeshInstance3D { Name = "Embers", Mesh = cm, MaterialOverride = node.MaterialOverride, Position = h.Coals };
-            ce = c;
             // The coals' own material: a copy of the station's that glows
             // through its own map.
             if (owner is CraftingStation && node.MaterialOverride is BaseMaterial3D k)
             {
-                var lining = new StandardMaterial3D
+                coals = new StandardMaterial3D
                 {
                     AlbedoTexture = k.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
                     SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled, Roughness = 1f,
@@ -479,7 +477,6 @@ internal static class StationMotion
                     EmissionEnabled = true, Emission = Colors.White, EmissionTexture = k.AlbedoTexture,
                     EmissionOperator = BaseMaterial3D.EmissionOperatorEnum.Multiply, EmissionEnergyMultiplier = 0,
                 };
-                coals = lining;
                 c.MaterialOverride = coals;
             }
             node.AddChild(c);

@@ -83,8 +83,7 @@ namespace AshFarming
         /// <summary>In-game hours since the world began, or NaN when there is no world.</summary>
         internal static double Now()
         {
-            World w = World.Active;
-            return w?.Time?.CurrentTime.TotalHours ?? double.NaN;
+            return World.Active?.Time?.CurrentTime.TotalHours ?? double.NaN;
         }
 
         // ------------------------------------------------------------- the count
