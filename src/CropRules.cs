@@ -80,7 +80,7 @@ internal static class CropRules
         // A bay is checked before the terrain, so its 1.4 overrides even a floored or missing
         // tile. 1.4 meets every minimum in the table, rice's 1.2 included, but exceeds bloodroot's
         // 0.3 ceiling, so bloodroot is never sown on a bay.
-        if (HydroponicsBay.On(tile) != null) return 1.4f;
+        if (HydroponicsBay.On(tile) != null) return HydroponicsBay.Fertility;
         // A missing tile or terrain reads as 0, which fails every rule, since each minimum is at
         // least 0.010.
         return tile?.CurrentTerrain?.Fertility ?? 0f;

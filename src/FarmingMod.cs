@@ -58,18 +58,18 @@ public static class FarmingMod
             var n = GamePatches.Apply(new Harmony(ModId), Assembly.GetExecutingAssembly());
             // Each save entry has a key and a version number. Oven fuel and drying racks are at
             // version 2, the rest at 1.
-            host.RegisterSaveData("oven-fuel", 2, OvenFuel.Save, OvenFuel.Load);
-            host.RegisterSaveData("drying-racks", 2, RackDrying.Save, RackDrying.Load);
-            host.RegisterSaveData("freshness", 1, Spoilage.Save, Spoilage.Load);
-            host.RegisterSaveData("compost", 1, Compost.Save, Compost.Load);
-            host.RegisterSaveData("variety", 1, Variety.Save, Variety.Load);
-            host.RegisterSaveData("starvation", 1, Starvation.Save, Starvation.Load);
-            host.RegisterSaveData("chemicals", 1, Chemicals.Save, Chemicals.Load);
-            host.PublishCapability(ModId, "crop-hardiness", 1, () => GrowthRules.Hardiness, GrowthRules.Hardiness);
-            host.PublishCapability(ModId, "values", 1, () => TradeLinks.Values, TradeLinks.Values);
-            host.PublishCapability(ModId, "trade-stock", 1, () => TradeLinks.Stock, TradeLinks.Stock);
-            host.PublishCapability(ModId, "heat-sources", 1, () => HeatLinks.Sources, HeatLinks.Sources);
-            host.PublishCapability(ModId, "doses", 1, () => Chemicals.Surface, Chemicals.Surface);
+            host.RegisterSaveData("oven-fuel", OvenFuel.SaveVersion, OvenFuel.Save, OvenFuel.Load);
+            host.RegisterSaveData("drying-racks", RackDrying.SaveVersion, RackDrying.Save, RackDrying.Load);
+            host.RegisterSaveData("freshness", Spoilage.SaveVersion, Spoilage.Save, Spoilage.Load);
+            host.RegisterSaveData("compost", Compost.SaveVersion, Compost.Save, Compost.Load);
+            host.RegisterSaveData("variety", Variety.SaveVersion, Variety.Save, Variety.Load);
+            host.RegisterSaveData("starvation", Starvation.SaveVersion, Starvation.Save, Starvation.Load);
+            host.RegisterSaveData("chemicals", Chemicals.SaveVersion, Chemicals.Save, Chemicals.Load);
+            host.PublishCapability(ModId, "crop-hardiness", GrowthRules.HardinessVersion, () => GrowthRules.Hardiness, GrowthRules.Hardiness);
+            host.PublishCapability(ModId, "values", TradeLinks.Version, () => TradeLinks.Values, TradeLinks.Values);
+            host.PublishCapability(ModId, "trade-stock", TradeLinks.Version, () => TradeLinks.Stock, TradeLinks.Stock);
+            host.PublishCapability(ModId, "heat-sources", HeatLinks.Version, () => HeatLinks.Sources, HeatLinks.Sources);
+            host.PublishCapability(ModId, "doses", Chemicals.DosesVersion, () => Chemicals.Surface, Chemicals.Surface);
             // All the releases share one try, so an exception in one skips every release after it
             // in this list.
             host.Subscribe("WorldClosed", _ =>

@@ -44,10 +44,10 @@ internal static class GrowLamp
     // colour of the drawing.
     internal static readonly Dictionary<string, (int Spacing, Color Tint)> Reaches = new()
     {
-        [LampName]                  = (2, Glow),
-        ["AshFarm_SoilConditioner"] = (4, new Color(0.35f, 0.95f, 0.85f, 1f)),
-        ["AshFarm_Scarecrow"]       = (3, new Color(0.95f, 0.85f, 0.40f, 1f)),
-        ["AshFarm_CompostBin"]      = (3, new Color(0.60f, 0.45f, 0.25f, 1f)),
+        [LampName]                  = (Reach, Glow),
+        ["AshFarm_SoilConditioner"] = (SoilConditioner.Reach, new Color(0.35f, 0.95f, 0.85f, 1f)),
+        ["AshFarm_Scarecrow"]       = (Scarecrow.Reach, new Color(0.95f, 0.85f, 0.40f, 1f)),
+        ["AshFarm_CompostBin"]      = (Compost.Reach, new Color(0.60f, 0.45f, 0.25f, 1f)),
     };
     private static readonly Dictionary<string, ArrayMesh> _reachMeshes = [];
     private static readonly ConditionalWeakTable<Map, LampList> _lamps = [];
@@ -72,7 +72,7 @@ internal static class GrowLamp
     {
         double? h = GrowthRules.Hour();
         // An unknown hour counts as day, so lamps stay on when the clock cannot be read.
-        return h != null && (h < 6 || h >= 18);
+        return h != null && (h < GrowthRules.SunriseHour || h >= GrowthRules.SunsetHour);
     }
 
     /// <summary>

@@ -241,7 +241,7 @@ namespace AshFarming
                 case Light.Bay:
                     return (e.DarkLamp ? "In a hydroponics bay: it has no power, not growing"
                         : $"In a hydroponics bay: its own light and feed, day and night "
-                            + $"(fertility {1.4f:P0})");
+                            + $"(fertility {HydroponicsBay.Fertility:P0})");
             }
             // Only Sun reaches here; every other light kind returned above.
             Refresh();
@@ -362,9 +362,9 @@ namespace AshFarming
             if (e.Light == Light.Sun && e.Factor > 0 && tile != null
                 && Scarecrow.Near(map, tile.Coordinates))
             {
-                e.Factor *= 1.05f;
+                e.Factor *= Scarecrow.Bonus;
                 e.Note = (string.IsNullOrEmpty(e.Note) ? "Hearth & Harvest: " : e.Note + "; ")
-                    + $"a scarecrow nearby, growth ×{1.05f:0.00}";
+                    + $"a scarecrow nearby, growth ×{Scarecrow.Bonus:0.00}";
             }
             return e;
         }
@@ -376,7 +376,7 @@ namespace AshFarming
             if (HydroponicsBay.On(tile) != null)
             {
                 // The same fertility the bay's light line shows.
-                soil = 1.4f;
+                soil = HydroponicsBay.Fertility;
             }
             else
             {
@@ -402,7 +402,7 @@ namespace AshFarming
                 {
                     return new Entry { Factor = 1 };
                 }
-                float vanilla = Math.Max(0, 1 + (soil - 1) * 0.5f); // 0.5..1.25 -> 0.75..1.125 at half sensitivity
+                float vanilla = Math.Max(0, 1 + (soil - 1) * SorghumSensitivity); // 0.5..1.25 -> 0.75..1.125 at half sensitivity
                 // Dividing by soil cancels the ×soil most crops get, leaving the half-sensitivity
                 // pace. Soil 1.4 gives vanilla 1.2 and a factor of about 0.857.
                 return new Entry { Factor = vanilla / soil,

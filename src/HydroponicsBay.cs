@@ -137,7 +137,7 @@ internal static class HydroponicsBay
             // One light above the bay, also dark until powered.
             var lightNode = new OmniLight3D
             {
-                Name = "BayLight", Position = new Vector3(0f, Fertility, 0f),
+                Name = "BayLight", Position = new Vector3(0f, 1.4f, 0f),
                 LightColor = Violet, LightEnergy = 0f, OmniRange = 3.2f, ShadowEnabled = false,
             };
             node.AddChild(lightNode);

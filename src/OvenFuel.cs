@@ -22,7 +22,7 @@ internal static class OvenFuel
     internal const string OvenName = "AshFarm_ClayOven";
     // what a fuel is worth, as (dec name, burn points). wood is the log; straw runs at a third of
     // one. one log's worth of points is PerLog, so the gauge and the logs all read in the same unit.
-    internal static readonly (string Item, int Points)[] Fuels = { ("Wood", 3), ("AshFarm_Straw", 1) };
+    internal static readonly (string Item, int Points)[] Fuels = { ("Wood", PerLog), ("AshFarm_Straw", 1) };
     /// <summary>
     /// this must equal Wood's points in Fuels, or the gauge and the fetch counts stop agreeing on
     /// what one log is.

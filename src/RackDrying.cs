@@ -499,7 +499,7 @@ internal static class RackDrying
             return null;
 
         bool AtStand((Vector3 point, Vector3 faceAt) stand) =>
-            Flat(agent.PositionWorld).DistanceTo(Flat(stand.point)) < 0.3f;
+            Flat(agent.PositionWorld).DistanceTo(Flat(stand.point)) < HandLoad.AtSpot;
 
         StaticEntity rack = human.Map.GetSpawnedEntities<StaticEntity>()
             .FirstOrDefault(r => DryerOf(r)?.Anim != null && EmptySlots(r) > 0 && Stands(r).Any(AtStand));
@@ -729,7 +729,7 @@ internal static class RackDrying
                     {
                         // A hand-loaded rack takes the load through the
                         // drop, which HandJob turns into the animation.
-                        Item held = byHand && distance < 0.3f
+                        Item held = byHand && distance < HandLoad.AtSpot
                             ? human.Inventory.StoredItems.FirstOrDefault(i => carried.Any(k => k.dec == i.ItemDec))
                             : null;
                         if (held != null)
