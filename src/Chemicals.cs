@@ -1021,15 +1021,15 @@ namespace AshFarming
             me.Tasks.Enqueue(new TaskMove(me, start), false);
             CameraManager.OverridePositionAndRotation((start + far) / 2 + new Vector3(0, 1.0f, 0), new Vector3(0, 0, 0), 0.105f, true);
             _walkWho = me; _walkFrom = start; _walkBegan = _own;
-            float speed = -1f, keepSpeed = -1f;
+            float speed = -1f, baseSpeed = -1f;
             try
             {
                 var stat = Database<StatDec>.Get("MoveSpeed");
                 speed = me.Stats.GetValue(stat);
-                keepSpeed = stat.GetBaseValueFor(me);
+                baseSpeed = stat.GetBaseValueFor(me);
             }
             catch { }
-            FarmingMod.Log($"chemicals: {me.ShortNameOrLabel} walks there and back (move speed {speed:0.00} of {keepSpeed:0.00}; drunk {Drunk(me.Name?.FullName, Now())})");
+            FarmingMod.Log($"chemicals: {me.ShortNameOrLabel} walks there and back (move speed {speed:0.00} of {baseSpeed:0.00}; drunk {Drunk(me.Name?.FullName, Now())})");
         }
 
         internal static void DevReport()
@@ -1068,8 +1068,8 @@ namespace AshFarming
 
         internal static void DevLowMood()
         {
-            var me = World.Active?.ActiveMap?.GetSpawnedEntities<Human>().Where(h => h.Faction == FactionDecOf.Player);
-            foreach (var c in me ?? Enumerable.Empty<Human>())
+            var colonists = World.Active?.ActiveMap?.GetSpawnedEntities<Human>().Where(h => h.Faction == FactionDecOf.Player);
+            foreach (var c in colonists ?? Enumerable.Empty<Human>())
             {
                 var low = Dec.Database<MoodEffectDec>.Get(CrashMood);
                 if (low != null) for (int i = 0; i < 4; i++) c.Mood.AddTimedMoodEffect(low, 6f);

@@ -110,8 +110,8 @@ namespace AshFarming
                     if (_scraps < ScrapsPerLoad || StrawIn(bin) < StrawPerLoad) continue;
                     // The tile is picked before any straw is taken, so a bin with nowhere to
                     // spread keeps its whole load.
-                    var hope = SoilConditioner.Pick(bin.Map, bin.PositionWorld, Reach);
-                    if (hope == null) continue; // nothing near to improve - keep the load
+                    var target = SoilConditioner.Pick(bin.Map, bin.PositionWorld, Reach);
+                    if (target == null) continue; // nothing near to improve - keep the load
                     int left = StrawPerLoad;
                     // Straw can be split over several stacks. The contents are copied first
                     // because Collect changes them.
@@ -127,8 +127,8 @@ namespace AshFarming
                     _scraps -= ScrapsPerLoad;
                     clock.Last = now;
                     clock.Loads++;
-                    if (SoilConditioner.Improve(bin.Map, hope))
-                        FarmingMod.Log($"compost: a load spread, {hope.Coordinates} now {hope.CurrentTerrain.DecName} ({_scraps} scraps left)");
+                    if (SoilConditioner.Improve(bin.Map, target))
+                        FarmingMod.Log($"compost: a load spread, {target.Coordinates} now {target.CurrentTerrain.DecName} ({_scraps} scraps left)");
                 }
             }
             catch (Exception e) { Once("compost: hour failed: " + e.Message); }

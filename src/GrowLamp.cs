@@ -329,17 +329,17 @@ internal static class GrowLamp
         // A panel with no tiles falls back to the game's light instead of dividing by zero.
         if (tiles is null || tiles.Length == 0) return null;
         float sun = celestial.GetCurrentIntensity();
-        float on = 0f;
+        float total = 0f;
         foreach (Vector3I t in tiles)
         {
             Vector3I p = panel.Map.PositionClampToBounds(t);
             // The table is indexed [Y, X, Z]. Clamping the tile keeps edge tiles inside it. Each
             // tile's share is capped at 1.
-            on += Mathf.Clamp(table[p.Y, p.X, p.Z] * sun, 0f, 1f);
+            total += Mathf.Clamp(table[p.Y, p.X, p.Z] * sun, 0f, 1f);
         }
         // For example, two tiles with sky light 1.0 and 0.5 under a sun of 0.8 give (0.8 + 0.4) /
         // 2 = 0.6.
-        return on / tiles.Length;
+        return total / tiles.Length;
     }
 
     private static void Warn(Exception e)
@@ -426,13 +426,13 @@ internal static class GrowLamp
                 __result.AddChild(glow);
                 // IsLamp rejects build sites, so only a built lamp gets the emissive material and
                 // lights and enters Live.
-                if (!IsLamp(___Owner) || __result.MaterialOverride is not BaseMaterial3D lit) return;
+                if (!IsLamp(___Owner) || __result.MaterialOverride is not BaseMaterial3D lampMaterial) return;
 
                 // The tubes get an emissive copy of the lamp's texture, dark until the
                 // tick switches the emission on while the lamp is powered by day.
                 StandardMaterial3D emissive = new()
                 {
-                    AlbedoTexture = lit.AlbedoTexture,
+                    AlbedoTexture = lampMaterial.AlbedoTexture,
                     DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
                     SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled,
                     Roughness = 1f,

@@ -117,19 +117,19 @@ internal static class HydroponicsBay
     {
         try
         {
-            var light = StationMotion.PieceFor(owner.Dec, LightSuffix);
-            if (light == null) return;
-            var l = new MeshInstance3D { Name = "Light", Mesh = light };
+            var mesh = StationMotion.PieceFor(owner.Dec, LightSuffix);
+            if (mesh == null) return;
+            var l = new MeshInstance3D { Name = "Light", Mesh = mesh };
             // The lamp and the bay read as one model: both use the bay's material.
             l.MaterialOverride = node.MaterialOverride;
             node.AddChild(l);
             // Only a finished bay whose material is a BaseMaterial3D gets the glow and a Lamp
             // entry. Otherwise the light piece keeps the plain material.
-            if (!Is(owner) || node.MaterialOverride is not BaseMaterial3D win) return;
+            if (!Is(owner) || node.MaterialOverride is not BaseMaterial3D baseMaterial) return;
             // A lit copy of the material, dark until the bay has power.
             var glow = new StandardMaterial3D
             {
-                AlbedoTexture = win.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
+                AlbedoTexture = baseMaterial.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
                 SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled, Roughness = 1f,
                 EmissionEnabled = true, Emission = Violet, EmissionEnergyMultiplier = 0f,
             };
@@ -213,11 +213,11 @@ internal static class HydroponicsBay
         foreach (var bay in map.GetSpawnedEntities<StaticEntity>().Where(Is))
         {
             var tiles = bay.GetOccupiedTiles().ToList();
-            var spots = tiles.SelectMany(t => map.GetTileAt(t).EntitiesOnTile.OfType<Plant>()).ToList();
-            if (spots.Count > 0)
-                yield return $"  its crops: growth {spots.Average(c => c.Growth):P1}";
+            var plants = tiles.SelectMany(t => map.GetTileAt(t).EntitiesOnTile.OfType<Plant>()).ToList();
+            if (plants.Count > 0)
+                yield return $"  its crops: growth {plants.Average(c => c.Growth):P1}";
             yield return $"bay at {map.GetTileAt(bay.PositionWorld)?.Coordinates} tiles {string.Join(" ", bay.GetOccupiedTiles())}: {(HasPower(bay) ? "powered" : "NO POWER")}, " +
-                         $"{tiles.Count} tiles, {spots.Count} crops ({string.Join(", ", spots.Select(c => $"{c.Dec.DecName} {c.Growth:P0} fert {c.SoilFertility:0.00} lifted {Lifted.Contains(c)}"))})";
+                         $"{tiles.Count} tiles, {plants.Count} crops ({string.Join(", ", plants.Select(c => $"{c.Dec.DecName} {c.Growth:P0} fert {c.SoilFertility:0.00} lifted {Lifted.Contains(c)}"))})";
         }
     }
 

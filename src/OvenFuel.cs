@@ -281,16 +281,16 @@ internal static class OvenFuel
                             human.Inventory.TryDropItem(w, w.StackCount, out _);
                         return false;
                     }
-                    Spot(oven, out var d);
-                    if (HandLoad.Busy(human, d)) return false;
+                    Spot(oven, out var spot);
+                    if (HandLoad.Busy(human, spot)) return false;
                     // within 0.75 but outside AtSpot, or with no refuel animation, the fuel goes
                     // straight in here and no task is returned.
-                    if (Flat(agent.PositionWorld).DistanceTo(Flat(d)) < 0.75f)
+                    if (Flat(agent.PositionWorld).DistanceTo(Flat(spot)) < 0.75f)
                     {
                         var log = human.Inventory.StoredItems.FirstOrDefault(i => PointsOf(i.ItemDec!) > 0);
                         if (log != null && RefuelAnim() != null)
                         {
-                            if (Flat(agent.PositionWorld).DistanceTo(Flat(d)) < AtSpot)
+                            if (Flat(agent.PositionWorld).DistanceTo(Flat(spot)) < AtSpot)
                             {
                                 // the whole stack is dropped; Load takes only what fits.
                                 task = new TaskDropInventoryItem(agent, log, log.StackCount, true);
@@ -301,7 +301,7 @@ internal static class OvenFuel
                         return false;
                     }
                     // farther than 0.75: walk to the interaction spot first.
-                    task = new TaskMove(agent, d);
+                    task = new TaskMove(agent, spot);
                     return true;
                 }
 
@@ -322,11 +322,11 @@ internal static class OvenFuel
                     // the search does not depend on the oven, so if nothing is found here no later
                     // oven would find anything either.
                     if (item == null) return false; // no stock anywhere and nothing carried
-                    var yield = PointsOf(item.ItemDec!);
+                    var pointsEach = PointsOf(item.ItemDec!);
                     // only as much as her inventory can hold
                     var room = human.Inventory.GetStorableQuantity(item.ItemDec);
                     // whole units only, no more than the oven asks for
-                    var take = Math.Min(ask / yield, Math.Min(room, item.StackCount));
+                    var take = Math.Min(ask / pointsEach, Math.Min(room, item.StackCount));
                     if (take <= 0) continue;
                     task = new TaskPickUp(agent, item, take);
                     FarmingMod.Log($"oven fuel: {human?.ShortNameOrLabel} fetches {take} {item.ItemDec!.DecName} for the oven at {Key(o)} ({Logs(Fuel(o))}/{Logs(Capacity)} logs)");
@@ -340,7 +340,7 @@ internal static class OvenFuel
 
         /// the oven's spot is reachable for the agent.
         private static bool Reachable(Agent agent, CraftingStation oven)
-            => Spot(oven, out var g) && agent.PathFinder.IsPathReachable(g, Pathfinder.PathEndBehavior.ReachAdjacent);
+            => Spot(oven, out var spot) && agent.PathFinder.IsPathReachable(spot, Pathfinder.PathEndBehavior.ReachAdjacent);
 
         /// <summary>Pours every whole unit of fuel the hauler carries that still fits into the oven.</summary>
         internal static void Load(Human human, CraftingStation oven)
@@ -350,16 +350,16 @@ internal static class OvenFuel
             var touched = new HashSet<ItemDec>();
             foreach (var log in human.Inventory.StoredItems.Where(i => PointsOf(i.ItemDec!) > 0).ToList())
             {
-                var yield = PointsOf(log.ItemDec!);
+                var pointsEach = PointsOf(log.ItemDec!);
                 // with 10 points of room and 5 wood, 3 wood go in (9 points); the last point is
                 // left for straw.
-                var take = Math.Min((room - loaded) / yield, log.StackCount); // her whole stack of it when it fits
+                var take = Math.Min((room - loaded) / pointsEach, log.StackCount); // her whole stack of it when it fits
                 if (take <= 0) continue;        // not enough room left for one whole unit's worth at all
                 touched.Add(log.ItemDec!);
                 // the whole stack fits, so the item is destroyed rather than set to zero.
                 if (take >= log.StackCount) log.Destroy();
                 else { log.StackCount -= take; human.Inventory.RecalculateValues(); }
-                loaded += take * yield;
+                loaded += take * pointsEach;
             }
             // the loadout count is refreshed only for the fuel kinds that changed.
             foreach (var itemDec in touched)

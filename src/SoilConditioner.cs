@@ -192,7 +192,7 @@ internal static class SoilConditioner
             node.AddChild(coil);
             // For an owner that is not a conditioner, or a node without a base material, the coil
             // stays a plain mesh and is not tracked by the pulse.
-            if (!(Is(owner) && node.MaterialOverride is BaseMaterial3D albedo0))
+            if (!(Is(owner) && node.MaterialOverride is BaseMaterial3D baseMaterial))
             {
                 return;
             }
@@ -200,7 +200,7 @@ internal static class SoilConditioner
             // drives from zero.
             var glow = new StandardMaterial3D
             {
-                AlbedoTexture = albedo0.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
+                AlbedoTexture = baseMaterial.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
                 SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled, Roughness = 1,
                 EmissionEnabled = true, Emission = Blue, EmissionEnergyMultiplier = 0,
             };
@@ -280,41 +280,41 @@ internal static class SoilConditioner
             {
                 return;
             }
-            var total = Now();
+            var now = Now();
         foreach (var m in map.GetSpawnedEntities<StaticEntity>().Where(Is).ToList())
         {
             var clock = Clocks.GetOrCreateValue(m);
             // Working needs both power and a tile left to improve, and the coil's glow follows it.
             clock.Working = HasPower(m) && Pick(m) is not null;
             // The baseline is reset with no step made, so the time before it never counts.
-            if (double.IsNaN(clock.Last) || total < clock.Last)
+            if (double.IsNaN(clock.Last) || now < clock.Last)
             {
                 // A fresh spawn, or a clock that went back:
-                clock.Last = total;
+                clock.Last = now;
                 continue;
             }
             if (!HasPower(m))
             {
                 // Hours without power are never counted, and a cut also throws away the part of a
                 // step already run.
-                clock.Last = total;
+                clock.Last = now;
                 continue;
             }
             // At most 24 steps per conditioner per pass.
             var safety = 0;
             // 24 steps are 96 game hours. Any backlog beyond that is worked off in later passes,
             // because Last only moves one step at a time.
-            while (total - clock.Last >= StepHours && safety++ < 24)
+            while (now - clock.Last >= StepHours && safety++ < 24)
             {
                 // Advanced by one step, not to the current hour, so the remainder carries over.
-                // Last 10 and total 19 give two steps and leave Last at 18.
+                // Last 10 and now 19 give two steps and leave Last at 18.
                 clock.Last += StepHours;
                 var t = Pick(m);
                 if (t is null)
                 {
                     // When nothing is left to improve, the baseline moves to now, so a tile that
                     // frees up later waits a full step.
-                    clock.Last = total;
+                    clock.Last = now;
                     break;
                 }
                 // A failed Improve still uses up the step.

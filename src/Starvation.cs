@@ -263,10 +263,10 @@ internal static class Starvation {
     static void Sync(Human h, ComplexHealthTracker ht, double severity) {
         if (Blunt == null) return;
         // HealthScale is floored at 0.01 so a zero scale cannot divide by zero.
-        double points = Blunt.PainPerSeverity * h.Stats.GetValue(StatDecOf.PainSensitivity) / Math.Max(0.01f, ht.Props.HealthScale);
+        double painPerPoint = Blunt.PainPerSeverity * h.Stats.GetValue(StatDecOf.PainSensitivity) / Math.Max(0.01f, ht.Props.HealthScale);
         // Injury points needed for the stage's pain. Example: with 0.05 pain per point, severe
         // (0.35) needs 7 points.
-        double want = points > 0 ? Pain(severity) / points : 0;   // injury points for the pain, 0 = none
+        double want = painPerPoint > 0 ? Pain(severity) / painPerPoint : 0;   // injury points for the pain, 0 = none
         // Nothing to add and nothing of ours to remove, so the body is left untouched.
         if (want <= 0 && !ht.AllInjuries.Any(IsOurs)) return;
         //Every part with its other injuries, net of our own share so the split measures the
@@ -276,7 +276,7 @@ internal static class Starvation {
         // order, so the torso takes it first.
         foreach (var kv in ht.Props.Body.AllParts.OrderBy(kv => kv.Key == "Torso" ? 0 : 1))
             parts.Add((kv.Key, ht.GetScaledMaxHealthFor(kv.Key),
-                (ht.Injuries.TryGetValue(kv.Key, out var of) ? of.Sum(i => i.Amount) : 0)
+                (ht.Injuries.TryGetValue(kv.Key, out var onPart) ? onPart.Sum(i => i.Amount) : 0)
                 - OursOn(ht, kv.Key).Sum(i => i.Amount)));
         var ours = Spread(want, parts);
         foreach (var kv in ours) {
@@ -426,12 +426,12 @@ internal static class Starvation {
         var seen = new HashSet<string>();
         foreach (var h in Colonists()) {
             string name = h.Name?.FullName ?? "?"; seen.Add(name);
-            _severity.TryGetValue(name, out double stray);
+            _severity.TryGetValue(name, out double severity);
             var ht = (ComplexHealthTracker)h.Health;
             double ours = ht.AllInjuries.Where(IsOurs).Sum(i => i.Amount);
-            double dieting = ht.AllInjuries.Where(i => !IsOurs(i)).Sum(i => i.Amount);
-            yield return $"{name}: food {h.Needs.GetNormalizedValue(NeedDecOf.Food):0.000}, malnutrition {stray:0.000} ({StageLabel(stray) ?? "none"}), "
-                + $"injuries {ours:0.#}, wounds {dieting:0.00}, pain {ht.Pain:0.00}{(ht.IsDowned ? " DOWNED" : "")}";
+            double wounds = ht.AllInjuries.Where(i => !IsOurs(i)).Sum(i => i.Amount);
+            yield return $"{name}: food {h.Needs.GetNormalizedValue(NeedDecOf.Food):0.000}, malnutrition {severity:0.000} ({StageLabel(severity) ?? "none"}), "
+                + $"injuries {ours:0.#}, wounds {wounds:0.00}, pain {ht.Pain:0.00}{(ht.IsDowned ? " DOWNED" : "")}";
         }
         foreach (var kv in _severity.Where(kv => !seen.Contains(kv.Key)))
             yield return $"{kv.Key} (not on this map): malnutrition {kv.Value:0.000}";

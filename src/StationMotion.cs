@@ -274,15 +274,15 @@ internal static class StationMotion
         // Each radius is pushed out by .004 of clearance plus half the belt's thickness, so the
         // belt's centre line clears the pulley rim. Example: RA .095 + .004 + .006 = .105, RB .065
         // + .004 + .006 = .075, giving f = .03 / .3 = .1 and end = acos(.1), about 1.47 rad.
-        float RaOut = b.RA + .004f + b.Thick / 2, rb = b.RB + .004f + b.Thick / 2;
+        float ra = b.RA + .004f + b.Thick / 2, rb = b.RB + .004f + b.Thick / 2;
         // The belt is laid out in the XY plane with both pulleys on one height (A.Y and B.Y are
         // both .38), so the centre distance is just the X difference: .36 - .06 = .3. The straight
-        // runs are tangent to both pulleys only if |RaOut - rb| < l; otherwise f leaves [-1, 1],
+        // runs are tangent to both pulleys only if |ra - rb| < l; otherwise f leaves [-1, 1],
         // the square root goes negative and the path is NaN.
         float l = b.B.X - b.A.X;
         // The angle between the straight side and the pulley at these
         // radii: acos((RA-RB)/L).
-        float f = (RaOut - rb) / l, end = Mathf.Atan2(Mathf.Sqrt(1 - f * f), f);
+        float f = (ra - rb) / l, end = Mathf.Atan2(Mathf.Sqrt(1 - f * f), f);
         var path = new List<Vector2>();
         for (int i = 0; i <= 24; i++)
         {
@@ -291,7 +291,7 @@ internal static class StationMotion
             // first point are both at angle -end, so the segment between them is the lower
             // straight run.
             float th = end + (Mathf.Tau - 2 * end) * i / 24;
-            path.Add(b.A + RaOut * new Vector2(Mathf.Cos(th), Mathf.Sin(th)));
+            path.Add(b.A + ra * new Vector2(Mathf.Cos(th), Mathf.Sin(th)));
         }
         for (int i = 0; i <= 24; i++)
         {
@@ -321,18 +321,18 @@ internal static class StationMotion
         {
             int c2 = (c + 1) % 4;
             Vector3 u = P(i, c), v = P(i, c2), w = P(i + 1, c), x = P(i + 1, c2);
-            var nu = N(i, c);
-            var nu2 = N(i + 1, c);
-            var nt = new Vector2(dist[i], c * .25f);
-            var ntb = new Vector2(dist[i], c * .25f + .25f);
-            var nt2 = new Vector2(dist[i + 1], c * .25f);
-            var ntb2 = new Vector2(dist[i + 1], c * .25f + .25f);
-            foreach (var (v3, uv, v3g) in new[]
+            var norm0 = N(i, c);
+            var norm1 = N(i + 1, c);
+            var uv00 = new Vector2(dist[i], c * .25f);
+            var uv01 = new Vector2(dist[i], c * .25f + .25f);
+            var uv10 = new Vector2(dist[i + 1], c * .25f);
+            var uv11 = new Vector2(dist[i + 1], c * .25f + .25f);
+            foreach (var (pos, uv, norm) in new[]
             {
-                (u, nt, nu), (w, nt2, nu2), (x, ntb2, nu2),
-                (u, nt, nu), (x, ntb2, nu2), (v, ntb, nu),
+                (u, uv00, norm0), (w, uv10, norm1), (x, uv11, norm1),
+                (u, uv00, norm0), (x, uv11, norm1), (v, uv01, norm0),
             })
-            { st.SetNormal(v3g); st.SetUV(uv); st.AddVertex(v3); }
+            { st.SetNormal(norm); st.SetUV(uv); st.AddVertex(pos); }
         }
         return st.Commit();
         // This is a central difference, wrapped at both ends, so the normal where an arc meets a
@@ -466,15 +466,15 @@ internal static class StationMotion
             var c = new MeshInstance3D { Name = "Embers", Mesh = cm, MaterialOverride = node.MaterialOverride, Position = h.Coals };
             // The coals' own material: a copy of the station's that glows
             // through its own map.
-            if (owner is CraftingStation && node.MaterialOverride is BaseMaterial3D k)
+            if (owner is CraftingStation && node.MaterialOverride is BaseMaterial3D baked)
             {
                 coals = new StandardMaterial3D
                 {
-                    AlbedoTexture = k.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
+                    AlbedoTexture = baked.AlbedoTexture, DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
                     SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled, Roughness = 1f,
                     // The coals' own map is the piece's colours; they start
                     // dark until the fire lights them.
-                    EmissionEnabled = true, Emission = Colors.White, EmissionTexture = k.AlbedoTexture,
+                    EmissionEnabled = true, Emission = Colors.White, EmissionTexture = baked.AlbedoTexture,
                     EmissionOperator = BaseMaterial3D.EmissionOperatorEnum.Multiply, EmissionEnergyMultiplier = 0,
                 };
                 c.MaterialOverride = coals;
@@ -629,9 +629,9 @@ internal static class StationMotion
                 if (!GodotObject.IsInstanceValid(l.Node)) { Live.RemoveAt(i); continue; }
                 bool on = l.On(now);
                 // A work animation carries its own place in the cycle.
-                if (on && l.Owner is CraftingStation s && Stamps.TryGetValue(s, out var clip) && !double.IsNaN(clip.Turn))
+                if (on && l.Owner is CraftingStation s && Stamps.TryGetValue(s, out var stamp) && !double.IsNaN(stamp.Turn))
                 {
-                    l.Node.Rotation = new Vector3(0, (float)(clip.Turn * Mathf.Tau) + clip.Offset, 0);
+                    l.Node.Rotation = new Vector3(0, (float)(stamp.Turn * Mathf.Tau) + stamp.Offset, 0);
                     l.Rate = 0; // the ramp below runs from zero if it is left
                     continue;
                 }
@@ -723,15 +723,15 @@ internal static class StationMotion
     // should be, without that test needing a save and a moment standing still.
     internal static IEnumerable<string> Describe()
     {
-        foreach (var dec_ in Turning.Keys)
+        foreach (var decName in Turning.Keys)
         {
-            var dec = Database<CraftingStationDec>.Get(dec_);
-            yield return $"{dec_}: {(dec is null ? "station MISSING" : PieceFor(dec, CrankSuffix) is null ? "turning piece MISSING" : "turning piece OK")}, {Live.Count(l => Has(l.Owner, dec))} on the map";
+            var dec = Database<CraftingStationDec>.Get(decName);
+            yield return $"{decName}: {(dec is null ? "station MISSING" : PieceFor(dec, CrankSuffix) is null ? "turning piece MISSING" : "turning piece OK")}, {Live.Count(l => Has(l.Owner, dec))} on the map";
         }
-        foreach (var dec_ in Fans.Keys)
+        foreach (var decName in Fans.Keys)
         {
-            var dec = Database<EntityDec>.Get(dec_);
-            yield return $"{dec_}: {(dec is null ? "machine MISSING" : PieceFor(dec, FanSuffix) is null ? "fan MISSING" : "fan OK")}, {Live.Count(l => Has(l.Owner, dec))} on the map, {Live.Count(l => Has(l.Owner, dec) && l.Rate > 0)} turning";
+            var dec = Database<EntityDec>.Get(decName);
+            yield return $"{decName}: {(dec is null ? "machine MISSING" : PieceFor(dec, FanSuffix) is null ? "fan MISSING" : "fan OK")}, {Live.Count(l => Has(l.Owner, dec))} on the map, {Live.Count(l => Has(l.Owner, dec) && l.Rate > 0)} turning";
         }
         foreach (var kv in Wheels)
         {
@@ -749,11 +749,11 @@ internal static class StationMotion
             // MaxStep (.05) is reused here as the level above which a beacon counts as lit.
             yield return $"{kv.Key}: {kv.Value.Suffix.TrimStart('_')} {(dec is null ? "station MISSING" : PieceFor(dec, kv.Value.Suffix) is null ? "MISSING" : "OK")}, {LitBeacons.Count(b => b.Station.Dec == dec)} on the map, {LitBeacons.Count(b => b.Station.Dec == dec && b.Level > MaxStep)} lit";
         }
-        foreach (var dec_ in Hearths.Keys)
+        foreach (var decName in Hearths.Keys)
         {
-            var dec = Database<CraftingStationDec>.Get(dec_);
+            var dec = Database<CraftingStationDec>.Get(decName);
             var vfx = (dec?.Renderer as MeshRendererProps)?.AttachedVfx;
-            yield return $"{dec_}: {(dec is null ? "station MISSING" : PieceFor(dec, EmbersSuffix) is null ? "coals MISSING" : "coals OK")}, fire VFX {(vfx is null ? "MISSING" : "OK")}, {Fires.Count(f => f.Station.Dec == dec)} on the map";
+            yield return $"{decName}: {(dec is null ? "station MISSING" : PieceFor(dec, EmbersSuffix) is null ? "coals MISSING" : "coals OK")}, fire VFX {(vfx is null ? "MISSING" : "OK")}, {Fires.Count(f => f.Station.Dec == dec)} on the map";
         }
     }
 

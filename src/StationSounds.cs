@@ -25,14 +25,14 @@ namespace AshFarming
         internal const string Bench = "AshFarm_HerbalBench";
 
         /// <summary>
-        /// State of one station's sound. P is null only for the herbal bench, which gets strokes
+        /// State of one station's sound. Player is null only for the herbal bench, which gets strokes
         /// instead of a loop.
         /// </summary>
         private sealed class Live
         {
             public Entity Owner;
             public Godot.Node3D Node;
-            public Godot.AudioStreamPlayer3D P;
+            public Godot.AudioStreamPlayer3D Player;
             public When When;
             /// <summary>
             /// Linear level the loop fades toward while the station is on, taken from Loops.
@@ -41,7 +41,7 @@ namespace AshFarming
             /// <summary>
             /// Linear level the loop plays at now. Each tick eases it toward Volume or toward 0.
             /// </summary>
-            public double Vol;
+            public double Level;
             /// <summary>
             /// Clock seconds before which the bench plays no further stroke.
             /// </summary>
@@ -218,7 +218,7 @@ namespace AshFarming
 
                 // The bench has no loop. It gets a heavy stroke every so often while
                 // someone works at it.
-                if (l.P == null)
+                if (l.Player == null)
                 {
                     if (on && now >= l.NextStroke)
                     {
@@ -229,23 +229,23 @@ namespace AshFarming
                     }
                     continue;
                 }
-                if (!Godot.GodotObject.IsInstanceValid(l.P)) { Running.RemoveAt(i); continue; }
+                if (!Godot.GodotObject.IsInstanceValid(l.Player)) { Running.RemoveAt(i); continue; }
 
                 double target = on ? l.Volume : 0f;
                 // Closes 25% of the gap on each tick. Going from 0 to 1.0 reaches about 0.94 after
                 // 10 ticks, which is about one second.
-                l.Vol += (target - l.Vol) * 0.25;
+                l.Level += (target - l.Level) * 0.25;
                 // Below 0.02 the player is stopped rather than left running almost silent. This is
                 // where a fade-out ends.
-                if (l.Vol < 0.02)
+                if (l.Level < 0.02)
                 {
-                    if (l.P.Playing) l.P.Stop();
+                    if (l.Player.Playing) l.Player.Stop();
                 }
                 else
                 {
-                    l.P.VolumeDb = Godot.Mathf.LinearToDb((float)l.Vol);
+                    l.Player.VolumeDb = Godot.Mathf.LinearToDb((float)l.Level);
                     // Played notes each dec name only once, however often the loop restarts.
-                    if (!l.P.Playing) { l.P.Play(0f); Played("H&H", l.Owner.Dec.DecName); }
+                    if (!l.Player.Playing) { l.Player.Play(0f); Played("H&H", l.Owner.Dec.DecName); }
                 }
             }
         }
@@ -301,7 +301,7 @@ namespace AshFarming
                         VolumeDb = -80f,
                     };
                     __result.AddChild(p);
-                    Running.Add(new Live { Owner = ___Owner, Node = __result, P = p, When = hum.When, Volume = hum.Volume });
+                    Running.Add(new Live { Owner = ___Owner, Node = __result, Player = p, When = hum.When, Volume = hum.Volume });
                     Start();
                 }
                 catch (Exception e) { FarmingMod.Log("station sounds: " + e.Message); }

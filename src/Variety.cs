@@ -125,12 +125,12 @@ namespace AshFarming
         {
             // Only the player's own colonists are recorded.
             if (who == null || who.Faction != FactionDecOf.Player || !Counts(dec)) return;
-            string who_ = who.Name?.FullName;
+            string name = who.Name?.FullName;
             double now = Now();
             // Without a name or a running world clock, the meal is not recorded.
-            if (string.IsNullOrEmpty(who_) || double.IsNaN(now)) return;
+            if (string.IsNullOrEmpty(name) || double.IsNaN(now)) return;
 
-            if (!_meals.TryGetValue(who_, out var list)) _meals[who_] = list = new List<Meal>();
+            if (!_meals.TryGetValue(name, out var list)) _meals[name] = list = new List<Meal>();
             // Expired meals are pruned before the new one is added, so a list never holds more
             // than the window.
             list.RemoveAll(m => now - m.Hour >= WindowHours);
@@ -170,12 +170,12 @@ namespace AshFarming
                 if (double.IsNaN(h) || h < box.Until) return box.Effect;
             }
 
-            string who_ = who.Name?.FullName;
-            if (string.IsNullOrEmpty(who_)) return null;
+            string name = who.Name?.FullName;
+            if (string.IsNullOrEmpty(name)) return null;
             double now = Now();
             if (double.IsNaN(now)) return null;
 
-            _meals.TryGetValue(who_, out var list);
+            _meals.TryGetValue(name, out var list);
             list?.RemoveAll(m => now - m.Hour >= WindowHours);
 
             // A colonist with no record gets an empty list, which means no tier and an Until of
