@@ -18,8 +18,8 @@ internal static class GrowLamp
     internal const string LampName = "AshFarm_GrowLamp";
     internal const string TubesSuffix = "_Tubes";
     /// <summary>
-    /// Keep this equal to the spacing of LampName in Reaches, or the drawn square will not match
-    /// the tiles the lamp lights.
+    /// The half side of the square of tiles the lamp lights; LampName's drawing in Reaches uses it,
+    /// so the drawn square matches.
     /// </summary>
     internal const int Reach = 2;
     internal const float Strength = 0.8f;

@@ -24,8 +24,7 @@ internal static class OvenFuel
     // one. one log's worth of points is PerLog, so the gauge and the logs all read in the same unit.
     internal static readonly (string Item, int Points)[] Fuels = { ("Wood", PerLog), ("AshFarm_Straw", 1) };
     /// <summary>
-    /// this must equal Wood's points in Fuels, or the gauge and the fetch counts stop agreeing on
-    /// what one log is.
+    /// Wood's points in Fuels, so the gauge and the fetch counts agree on what one log is.
     /// </summary>
     internal const int PerLog = 3;
     internal const string TaskName = "AshFarm_RefuelOven";
